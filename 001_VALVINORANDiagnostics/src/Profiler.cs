@@ -9,7 +9,7 @@ using System.Collections;
 using System.Collections.Specialized;
 using System.Runtime.InteropServices;
 using VALVINOR.Core;
-using VALVINOR.AN.PVIServices;
+using VALVINOR.AN.PviServices;
 using VALVINOR.AN.BRModules;
 using VALVINOR.AN.Diagnostics.Helpers;
 using VALVINOR.AN.Diagnostics.Properties;
@@ -765,6 +765,7 @@ namespace VALVINOR.AN.Diagnostics
           }
 
           module.Save();
+          return (true);
         }
         catch (Exception ex)
         {
@@ -827,6 +828,7 @@ namespace VALVINOR.AN.Diagnostics
             oldProgress = newProgress;
             pWorker.ReportProgress(newProgress);
           }
+          return (true);
         }
         catch (Exception ex)
         {

@@ -9,7 +9,8 @@ using System.Windows.Forms;
 using System.Xml;
 
 using VALVINOR.AN.PviServices;
-using BR.Core;
+using VALVINOR.Core;
+using VALVINOR.AN.BRModules;
 
 namespace VALVINOR.AN.Diagnostics.Helpers
 {
