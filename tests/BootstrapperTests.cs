@@ -197,7 +197,7 @@ namespace Tests
             File.WriteAllText(file, string.Empty);
             string folder = Path.Combine(this.dir, "custom", "pylon");
 
-            Assert.Equal(0, this.Run(string.Empty, script: "answer=OK\nfolders=" + Path.Combine(file, "sub") + ";" + folder));
+            Assert.Equal(0, this.Run(string.Empty, "<Package Id=\"Runtime\" Duration=\"1500\" />", "answer=OK\nfolders=" + Path.Combine(file, "sub") + ";" + folder));
 
             string[] expected =
             {

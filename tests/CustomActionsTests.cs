@@ -25,10 +25,13 @@ namespace Tests
         {
             Directory.CreateDirectory(dir);
             Environment.CurrentDirectory = dir;
+            Directory.CreateDirectory(DriverFolder);
         }
 
         public void Dispose()
         {
+            File.Delete(DriverFile);
+            Directory.Delete(DriverFolder);
             Environment.CurrentDirectory = oldDir;
             Directory.Delete(dir, true);
         }
@@ -38,7 +41,9 @@ namespace Tests
             return new Session(properties.ToDictionary(p => p.Substring(0, p.IndexOf('=')), p => p.Substring(p.IndexOf('=') + 1)));
         }
 
-        // Environment.SystemDirectory is empty under Mono: the driver is "\Drivers\pynwagnt.sys" in the working directory.
+        // Environment.SystemDirectory is empty under Mono: the driver is "\Drivers\pynwagnt.sys", a name in the working
+        // directory, or with MONO_IOMAP=all (as test.sh runs) the file pynwagnt.sys in the folder /Drivers.
+        const string DriverFolder = @"\Drivers";
         const string DriverFile = @"\Drivers\pynwagnt.sys";
 
         [Fact]
@@ -59,7 +64,7 @@ namespace Tests
             {
                 Assert.Equal(259, (int)GigEPerformanceCustomActions.CustomActions.CheckIfUninstalled(session));
             }
-            Assert.Contains(session.LogLines, l => l.StartsWith("File " + DriverFile + " is locked."));
+            Assert.Contains(session.LogLines, l => l.StartsWith("File ") && l.Contains("pynwagnt.sys is locked. Details: "));
             Assert.True(session.Modes[InstallRunMode.RebootNow]);
         }
 

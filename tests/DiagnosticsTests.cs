@@ -189,7 +189,8 @@ namespace Tests
 
             var module = Load(path);
 
-            Assert.Equal(new[] { "Read 100", "Reading 100", "Reading 33", "Reading 66" }, Events.OrderBy(e => e, StringComparer.Ordinal).ToArray());
+            // Progress is posted to the thread pool: "Reading 100" may come after the finished event.
+            Assert.Equal(new[] { "Read 100", "Reading 33", "Reading 66" }, Events.Where(e => e != "Reading 100").OrderBy(e => e, StringComparer.Ordinal).ToArray());
             Assert.Equal("4.00.1", module.Version);
             Assert.Equal(TargetType.SGC, module.SystemGeneration);
             Assert.Equal("BufferEntries=2000 Enabled=True ExceptionEntries=20 Identifier=4 Reserve=[0,0] StackCheck=False TaskClassCount=3 " +

@@ -181,7 +181,10 @@ namespace Tests
             oc.DisconnectCpu();
 
             WaitFor("Ready Disconnect");
-            Assert.Equal(new[] { "Ready Connect 0 A4.08", "Ready ConnectionChanged 0 A4.10", "Ready Disconnect 0 A4.10" }, Events);
+            // The changes to plc2 and plc3 are merged when the second arrives before the first has started.
+            Assert.Equal("Ready Connect 0 A4.08", Events.First());
+            Assert.Equal("Ready ConnectionChanged 0 A4.10", Events[1]);
+            Assert.Equal("Ready Disconnect 0 A4.10", Events.Last());
             Assert.False(central.HasPVIConnection);
             Assert.Equal("", oc.conParams.connectionParam);
         }
