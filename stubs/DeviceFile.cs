@@ -23,13 +23,22 @@ namespace StubDevices
             lock (sync)
             {
                 if (!Exists) return values;
-                foreach (string line in File.ReadAllLines(Path))
+                foreach (string line in Lines())
                 {
                     int i = line.IndexOf('=');
                     if (i > 0 && !line.TrimStart().StartsWith("#")) values[line.Substring(0, i).Trim()] = line.Substring(i + 1).Trim();
                 }
             }
             return values;
+        }
+
+        // Opened so that the tester's editor, the other stand-ins and the replace in Set are never refused.
+        static string[] Lines()
+        {
+            using (var reader = new StreamReader(new FileStream(Path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete)))
+            {
+                return reader.ReadToEnd().TrimEnd('\r', '\n').Split('\n');
+            }
         }
 
         /// <summary>The value of key, or null when there is no file or no such key.</summary>
@@ -45,10 +54,12 @@ namespace StubDevices
             lock (sync)
             {
                 if (!Exists) return;
-                var lines = new List<string>(File.ReadAllLines(Path));
+                var lines = new List<string>(Lines());
                 int at = lines.FindIndex(l => l.Split('=')[0].Trim().Equals(key, StringComparison.OrdinalIgnoreCase));
                 if (at >= 0) lines[at] = key + "=" + value; else lines.Add(key + "=" + value);
-                File.WriteAllLines(Path, lines);
+                // a whole new file in place of the old, so that a reader never sees half of it
+                File.WriteAllLines(Path + ".new", lines);
+                File.Replace(Path + ".new", Path, null);
             }
         }
     }
