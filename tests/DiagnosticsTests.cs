@@ -71,7 +71,12 @@ namespace Tests
         {
             Assert.True(finished.Wait(10000), "no finished event: " + string.Join(" | ", Events));
             finished.Reset();
-            Thread.Sleep(100);
+            // progress is posted to the thread pool and may come after the finished event: wait until all have come
+            for (int n = -1, i = 0; n != Events.Length && i < 30; i++)
+            {
+                n = Events.Length;
+                Thread.Sleep(100);
+            }
         }
 
         Profiler.DefinitionModule Load(string path)
@@ -189,8 +194,7 @@ namespace Tests
 
             var module = Load(path);
 
-            // Progress is posted to the thread pool: "Reading 100" may come after the finished event.
-            Assert.Equal(new[] { "Read 100", "Reading 33", "Reading 66" }, Events.Where(e => e != "Reading 100").OrderBy(e => e, StringComparer.Ordinal).ToArray());
+            Assert.Equal(new[] { "Read 100", "Reading 100", "Reading 33", "Reading 66" }, Events.OrderBy(e => e, StringComparer.Ordinal).ToArray());
             Assert.Equal("4.00.1", module.Version);
             Assert.Equal(TargetType.SGC, module.SystemGeneration);
             Assert.Equal("BufferEntries=2000 Enabled=True ExceptionEntries=20 Identifier=4 Reserve=[0,0] StackCheck=False TaskClassCount=3 " +

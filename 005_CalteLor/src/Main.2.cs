@@ -215,7 +215,7 @@ namespace CalteLor
                 {
                     if (File.ToString().EndsWith(".pcr"))
                     {
-                        FileStream f = System.IO.File.Open(slotsDir.ToString() + File.ToString(), System.IO.FileMode.Open, System.IO.FileAccess.Read);
+                        FileStream f = System.IO.File.Open(slotsDir.ToString() + File.Name, System.IO.FileMode.Open, System.IO.FileAccess.Read);
 
                         iDataLength = getImageLengthFromPCR(f);
 
@@ -242,7 +242,7 @@ namespace CalteLor
 
                         cobSelectAufnahme[0].Items.Add(sDatum + " " + sFilename + ": " + iNumFrames + " " + GetMessageString(55));
 
-                        PCRFiles[iRECNumber] = new FileInfo(slotsDir.ToString() + File.ToString());
+                        PCRFiles[iRECNumber] = new FileInfo(slotsDir.ToString() + File.Name);
                         iRECNumber++;
                     }
                 }
@@ -657,7 +657,9 @@ namespace CalteLor
             else
             {
                 ChangeControlText(btnMachineConfigSave, 1);
+                bFlagBlockEvent = true; // Lesen ohne Rückschreiben durch die Signaltyp-Events
                 MachineConfigReadWrite(true, false, false);
+                bFlagBlockEvent = false;
                 btnKommStart.Enabled = true;
             }
         }

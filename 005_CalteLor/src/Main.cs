@@ -555,23 +555,7 @@ namespace CalteLor
             if (pelmevexVersion)
             {
                 this.Icon = new Icon(Application.StartupPath + "\\pelmevex.ico");
-                picBoxLogo.Image = Image.FromFile(Application.StartupPath + "\\pelmevexLogo.png");
-            }
-        }
-
-        private void Form_MouseWheel(Object sender, MouseEventArgs e)
-        {
-            if (bFlagBlockMouse || tabControl1.SelectedIndex != 0)
-                return;
-            if (e.Delta > 0)
-            {
-                if (!rdbAufnDetail1NOL.Checked)
-                    rdbAufnDetail1NOL.Checked = true;
-            }
-            else if (e.Delta < 0)
-            {
-                if (!rdbAufnDetail2NOL.Checked)
-                    rdbAufnDetail2NOL.Checked = true;
+                picBoxLogo.Image = Image.FromFile(Application.StartupPath + "/pelmevexLogo.png");
             }
         }
         #endregion

@@ -11,7 +11,7 @@ using TwinCAT.Ads;
 using uEye;
 using uEye.Defines;
 using uEye.Types;
-using xiAPI.NET;
+using xiApi.NET;
 
 namespace CalteLor
 {

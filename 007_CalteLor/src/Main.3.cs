@@ -145,7 +145,7 @@ namespace CalteLor
 			{
 				try
 				{
-					Bitmap bmpImg = (Bitmap)Image.FromFile(dInfo.ToString() + "\\IMG_" + iTimeStampCounter + ".bmp");
+					Bitmap bmpImg = (Bitmap)Image.FromFile(dInfo.ToString() + "/IMG_" + iTimeStampCounter + ".bmp");
 					MemoryStream msAufn_BMP = new MemoryStream();
 					
 					msAufn_BMP.Seek(0, SeekOrigin.Begin);
@@ -983,6 +983,7 @@ namespace CalteLor
             {
                 cobSelectTriggerMode.SelectedIndex = 1;
             }
+            SetAnsicht();
 		}
 		#endregion
 		#region storageunits

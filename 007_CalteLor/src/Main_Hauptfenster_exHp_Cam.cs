@@ -801,6 +801,18 @@ namespace CalteLor
             bFlagImAvailable = false;
             try
             {
+                int iMemId; byte[] bImg;
+                CamuEye.Memory.GetActive(out iMemId);
+                CamuEye.Memory.CopyToArray(iMemId, out bImg);
+                if (safeImage.PixelFormat == System.Drawing.Imaging.PixelFormat.Format8bppIndexed)
+                {
+                    palette = safeImage.Palette;
+                    for (int i = 0; i < 256; i++) palette.Entries[i] = Color.FromArgb(i, i, i);
+                    safeImage.Palette = palette;
+                }
+                bmpData = safeImage.LockBits(rectImgGet, System.Drawing.Imaging.ImageLockMode.WriteOnly, safeImage.PixelFormat);
+                System.Runtime.InteropServices.Marshal.Copy(bImg, 0, bmpData.Scan0, Math.Min(bImg.Length, bmpData.Stride * safeImage.Height));
+                safeImage.UnlockBits(bmpData);
             }
             catch { }
 
@@ -820,7 +832,7 @@ namespace CalteLor
 
                 // Lock the bits of the bitmap.
                 bmpData = safeImage.LockBits(rectImgGet,
-                    System.Drawing.Imaging.ImageLockMode.ReadOnly, safeImage.PixelFormat);
+                    System.Drawing.Imaging.ImageLockMode.WriteOnly, safeImage.PixelFormat);
 
                 if (converter.OutputPixelFormat == PixelType.Mono8)
                 {

@@ -265,7 +265,7 @@ namespace CalteLor
                 {
                     if (f.ToString().EndsWith(".pcr"))
                     {
-                        FileStream F = File.Open(di.ToString() + f.ToString(), FileMode.Open, FileAccess.Read);
+                        FileStream F = File.Open(di.ToString() + f.Name, FileMode.Open, FileAccess.Read);
 
                         //Timestamp lesen
                         long iImageLenght = getImageLengthFromPCR(F);
@@ -285,7 +285,7 @@ namespace CalteLor
                         F.Dispose();
 
                         cobSelectAufnahme[0].Items.Add(_timestamp + " " + _recName + ": " + _bildAnzahl + " " + GetMessageString(55));
-                        PCRFiles[iIndx] = new FileInfo(di.ToString() + f.ToString());
+                        PCRFiles[iIndx] = new FileInfo(di.ToString() + f.Name);
 
                         iIndx += 1;
                     }
@@ -810,7 +810,9 @@ namespace CalteLor
             else //bestehendes Rezept
             {
                 ChangeControlText(btnMachineConfigSave, 1);
+                bFlagBlockEvent = true; // Lesen ohne Rückschreiben durch die Signaltyp-Events
                 MachineConfigReadWrite(true, false, false);
+                bFlagBlockEvent = false;
                 btnKommStart.Enabled = true;
             }
             

@@ -11,7 +11,6 @@ using xiApi.NET;
 using Basler.Pylon;
 using TwinCAT.Ads;
 using Snap7;
-using VideoCompression;
 using VALVINOR.AN.PviServices;
 using AForge.Video.FFMPEG;
 
