@@ -16,12 +16,12 @@ export MONO_IOMAP=all
 # Mono keeps HKLM in files; the run gets its own (the tests write HKLM keys), and its own temp folder.
 export MONO_REGISTRY_PATH=$(mktemp -d) TMPDIR=$(mktemp -d)
 # The two CalteLor programs run in processes of their own: their worker threads draw into Mono's Windows Forms,
-# which now and then dies natively (X11/libgdiplus are not thread-safe); such a process, and only that, runs once more.
+# which now and then dies natively (X11/libgdiplus are not thread-safe); such a process (or one that hangs), and only that, runs once more.
 passed=0 failed=0 status=0
 for group in "-noclass Tests.CalteLorTests -noclass Tests.TriggerTests" "-class Tests.CalteLorTests" "-class Tests.TriggerTests"; do
   for try in 1 2; do
     result="$TMPDIR/result-$RANDOM.xml"
-    xvfb-run -a -s "-screen 0 1600x1000x24" mono "$runner" tests/bin/Debug/net48/Tests.dll -noshadow $group -xml "$result" || true
+    xvfb-run -a -s "-screen 0 1600x1000x24" timeout -k 10 900 mono "$runner" tests/bin/Debug/net48/Tests.dll -noshadow $group -xml "$result" || true
     [ -s "$result" ] && break
     echo "test process for '$group' ended without a result (try $try)"
   done

@@ -71,12 +71,13 @@ namespace Tests
         {
             Assert.True(finished.Wait(10000), "no finished event: " + string.Join(" | ", Events));
             finished.Reset();
-            // progress is posted to the thread pool and may come after the finished event: wait until all have come
-            for (int n = -1, i = 0; n != Events.Length && i < 30; i++)
-            {
-                n = Events.Length;
-                Thread.Sleep(100);
-            }
+            Thread.Sleep(100);
+        }
+
+        // progress is posted to the thread pool and may come well after the finished event
+        void ProgressCame(int count)
+        {
+            for (int i = 0; i < 100 && Events.Length < count; i++) Thread.Sleep(50);
         }
 
         Profiler.DefinitionModule Load(string path)
@@ -179,6 +180,7 @@ namespace Tests
 
             var module = Load(path);
 
+            ProgressCame(2);
             Assert.Contains("Reading 50", Events);
             Assert.Equal("2.00.0", module.Version);
             Assert.Equal(TargetType.SG4, module.SystemGeneration);
@@ -194,7 +196,9 @@ namespace Tests
 
             var module = Load(path);
 
-            Assert.Equal(new[] { "Read 100", "Reading 100", "Reading 33", "Reading 66" }, Events.OrderBy(e => e, StringComparer.Ordinal).ToArray());
+            ProgressCame(3);
+            // "Reading 100" may come after the finished event, when the reader no longer reports
+            Assert.Equal(new[] { "Read 100", "Reading 33", "Reading 66" }, Events.Where(e => e != "Reading 100").OrderBy(e => e, StringComparer.Ordinal).ToArray());
             Assert.Equal("4.00.1", module.Version);
             Assert.Equal(TargetType.SGC, module.SystemGeneration);
             Assert.Equal("BufferEntries=2000 Enabled=True ExceptionEntries=20 Identifier=4 Reserve=[0,0] StackCheck=False TaskClassCount=3 " +

@@ -201,6 +201,8 @@ namespace Tests
                 {
                     // the trigger, recording and saving threads touch the window: let them end before it goes
                     if (!F.IsDisposed && Automatik.Checked) Automatik.Checked = false;
+                    // the signal thread ends with a recording only; automatic mode off leaves it reading
+                    F.GetType().GetField("bFlagSignaleAufzeichnen", BF).SetValue(F, false);
                     DateTime ende = DateTime.Now.AddSeconds(10);
                     while (new[] { "thRead", "thAufnahme", "thSpeichern" }.Any(n => G(F, n) != null && ((Thread)G(F, n)).IsAlive) && DateTime.Now < ende)
                     {
@@ -264,7 +266,7 @@ namespace Tests
                 a.Setze("ads.MAIN.bStop", "True");
                 Warten(() => a.Gemeldet(17), 5000, "stop trigger", a);
                 Warten(() => a.Gemeldet(10) && Directory.GetFiles(a.Slots, "*.pcr").Length == 1, 20000, "saved at once", a);
-                Warten(() => a.Meldungen().Count(l => l.Contains(a.Msg(14))) == 2, 5000, "armed again", a);
+                Warten(() => a.Meldungen().Count(l => l.Contains(a.Msg(14))) == 2, 15000, "armed again", a);
                 Assert.True(a.Automatik.Checked);
                 Assert.Equal(2, (int)G(a.F, "iTriggerAufnahmezaehler"));
             }

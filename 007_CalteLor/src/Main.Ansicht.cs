@@ -23,7 +23,8 @@ namespace CalteLor
         private void writeToLog(string sText)
         {
             lock (oLogLock)
-                File.AppendAllText(sLogFilePath, DateTime.Now.ToString() + " " + sText + Environment.NewLine);
+                using (var sw = new StreamWriter(new FileStream(sLogFilePath, FileMode.Append, FileAccess.Write, FileShare.ReadWrite)))
+                    sw.WriteLine(DateTime.Now.ToString() + " " + sText);
         }
         #endregion
 
