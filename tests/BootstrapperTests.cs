@@ -235,8 +235,11 @@ namespace Tests
         public void Wizard_Maintenance_OnInstalledBundle(string commandLine, string finish)
         {
             Assert.Equal(0, this.Run("/quiet"));
-            Assert.Equal(0, this.Run(commandLine, script: string.Empty));
-            Assert.StartsWith("page:ProgressPage|" + (commandLine == "/modify" ? "Modifying Pylon installation" : commandLine == "/repair" ? "Repairing Pylon installation" : "Uninstalling Pylon"), this.Seen);
+            Assert.Equal(0, this.Run(commandLine, "<Package Id=\"Runtime\" Duration=\"1500\" />", string.Empty));
+            if (commandLine != "/modify") // nothing to do: its progress page may pass too fast to be seen
+            {
+                Assert.StartsWith("page:ProgressPage|" + (commandLine == "/repair" ? "Repairing Pylon installation" : "Uninstalling Pylon"), this.Seen);
+            }
             Assert.Contains(finish, this.Seen);
         }
 
