@@ -24,14 +24,35 @@ namespace Tests
         readonly List<string> events = new List<string>();
         readonly ManualResetEventSlim finished = new ManualResetEventSlim();
 
+        readonly SynchronizationContext oldContext = SynchronizationContext.Current;
+
         public DiagnosticsTests()
         {
             Directory.CreateDirectory(dir);
+            SynchronizationContext.SetSynchronizationContext(new InOrder());
         }
 
         public void Dispose()
         {
+            SynchronizationContext.SetSynchronizationContext(oldContext);
             Directory.Delete(dir, true);
+        }
+
+        /// <summary>The library's background workers post progress and completion to the context they start in. A program's
+        /// window hands them on in order; without one (the thread pool) a late progress comes after the worker is unhooked.</summary>
+        sealed class InOrder : SynchronizationContext
+        {
+            readonly System.Collections.Concurrent.BlockingCollection<System.Action> queue = new System.Collections.Concurrent.BlockingCollection<System.Action>();
+
+            public InOrder()
+            {
+                new Thread(() => { foreach (System.Action a in queue.GetConsumingEnumerable()) a(); }) { IsBackground = true }.Start();
+            }
+
+            public override void Post(SendOrPostCallback d, object state)
+            {
+                queue.Add(() => d(state));
+            }
         }
 
         static string Config
@@ -72,12 +93,6 @@ namespace Tests
             Assert.True(finished.Wait(10000), "no finished event: " + string.Join(" | ", Events));
             finished.Reset();
             Thread.Sleep(100);
-        }
-
-        // progress is posted to the thread pool and may come well after the finished event
-        void ProgressCame(int count)
-        {
-            for (int i = 0; i < 100 && Events.Length < count; i++) Thread.Sleep(50);
         }
 
         Profiler.DefinitionModule Load(string path)
@@ -180,7 +195,6 @@ namespace Tests
 
             var module = Load(path);
 
-            ProgressCame(2);
             Assert.Contains("Reading 50", Events);
             Assert.Equal("2.00.0", module.Version);
             Assert.Equal(TargetType.SG4, module.SystemGeneration);
@@ -196,9 +210,7 @@ namespace Tests
 
             var module = Load(path);
 
-            ProgressCame(3);
-            // "Reading 100" may come after the finished event, when the reader no longer reports
-            Assert.Equal(new[] { "Read 100", "Reading 33", "Reading 66" }, Events.Where(e => e != "Reading 100").OrderBy(e => e, StringComparer.Ordinal).ToArray());
+            Assert.Equal(new[] { "Reading 33", "Reading 66", "Reading 100", "Read 100" }, Events);
             Assert.Equal("4.00.1", module.Version);
             Assert.Equal(TargetType.SGC, module.SystemGeneration);
             Assert.Equal("BufferEntries=2000 Enabled=True ExceptionEntries=20 Identifier=4 Reserve=[0,0] StackCheck=False TaskClassCount=3 " +

@@ -38,9 +38,9 @@ namespace Tests
             while (!bedingung())
             {
                 Assert.True(DateTime.Now < ende, "timeout: " + was + (a == null ? "" : " / " + string.Join(" / ", a.Meldungen().Skip(7))));
-                Application.DoEvents();
-                Thread.Sleep(20);
+                Thread.Sleep(20);   // no painting meanwhile: libgdiplus draws on one thread at a time only
             }
+            Application.DoEvents();
         }
 
         // Machine configs: interface (index of cobProtokollAuswahlNOL), ProtBasisDaten, start, ready, stop, signals 1-3.
@@ -206,7 +206,6 @@ namespace Tests
                     DateTime ende = DateTime.Now.AddSeconds(10);
                     while (new[] { "thRead", "thAufnahme", "thSpeichern" }.Any(n => G(F, n) != null && ((Thread)G(F, n)).IsAlive) && DateTime.Now < ende)
                     {
-                        Application.DoEvents();
                         Thread.Sleep(20);
                     }
                     if (!F.IsDisposed) F.Close();
