@@ -23,7 +23,7 @@ namespace Tests
     {
         const BindingFlags BF = BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public;
 
-        static object G(object o, string name)
+        internal static object G(object o, string name)
         {
             for (Type t = o.GetType(); t != null; t = t.BaseType)
             {
@@ -33,9 +33,9 @@ namespace Tests
             throw new MissingFieldException(name);
         }
 
-        static void S(object o, string name, object value) { o.GetType().GetField(name, BF).SetValue(o, value); }
+        internal static void S(object o, string name, object value) { o.GetType().GetField(name, BF).SetValue(o, value); }
 
-        static object M(object o, string name, params object[] args)
+        internal static object M(object o, string name, params object[] args)
         {
             MethodInfo m = o.GetType().GetMethods(BF).First(x => x.Name == name && x.GetParameters().Length == args.Length
                 && x.GetParameters().Select((p, i) => args[i] == null || p.ParameterType.IsInstanceOfType(args[i])).All(b => b));
@@ -54,7 +54,7 @@ namespace Tests
         }
 
         /// <summary>One start of a program: own HOME-like folders, the data its installer places, a device-state file.</summary>
-        sealed class Prog : IDisposable
+        internal sealed class Prog : IDisposable
         {
             static readonly string[] Vars = { "XDG_CONFIG_HOME", "XDG_DATA_HOME", "STUB_DEVICE_FILE" };
             readonly Dictionary<string, string> alt = new Dictionary<string, string>();
@@ -133,9 +133,9 @@ namespace Tests
             public static Form Freischalten { get { return Application.OpenForms.Cast<Form>().FirstOrDefault(x => x.GetType().Name == "frmFreischalten"); } }
 
             /// <summary>As after a successful CamMainConnect: the unlock check passed (the code has none here).</summary>
-            public Prog HinterDerPruefung()
+            public Prog HinterDerPruefung(string kamera = "bFlagBasler")
             {
-                Assert.True((bool)G(F, "bFlagBasler"));
+                Assert.True((bool)G(F, kamera));
                 if (Freischalten != null) Freischalten.Close();
                 C<ToolStripStatusLabel>("statBarCamConnect").BackColor = Color.Green;
                 S(F, "bFlagCamError", false);
@@ -220,7 +220,7 @@ namespace Tests
                 {
                     if (Freischalten != null) Freischalten.Close();
                     if (F == null) return;
-                    F.Close();
+                    if (!F.IsDisposed) F.Close();
                     M(F, "CamDisconnect");
                     ((Form)G(F, "frmUser")).Dispose();
                     F.Dispose();
@@ -230,7 +230,7 @@ namespace Tests
                 {
                     foreach (string v in Vars) Environment.SetEnvironmentVariable(v, alt[v]);
                     foreach (string f in angelegt) File.Delete(f);
-                    if (!Behalten) Directory.Delete(Temp, true);
+                    try { if (!Behalten) Directory.Delete(Temp, true); } catch (IOException) { }
                 }
             }
         }

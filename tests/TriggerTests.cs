@@ -6,11 +6,11 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using System.Xml.Linq;
 using Xunit;
+using static Tests.CalteLorTests;
 
 namespace Tests
 {
@@ -23,15 +23,6 @@ namespace Tests
     [Collection("CalteLor")]
     public class TriggerTests
     {
-        const BindingFlags BF = BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public;
-
-        static object G(object o, string name) { return o.GetType().GetField(name, BF).GetValue(o); }
-
-        static object M(object o, string name, params object[] args)
-        {
-            return o.GetType().GetMethods(BF).First(x => x.Name == name && x.GetParameters().Length == args.Length).Invoke(o, args);
-        }
-
         static void Warten(Func<bool> bedingung, int ms, string was, Anlage a = null)
         {
             DateTime ende = DateTime.Now.AddMilliseconds(ms);
@@ -70,67 +61,35 @@ namespace Tests
         /// <summary>One program in its own folders with the stand-in devices, set up as after a successful camera connect.</summary>
         sealed class Anlage : IDisposable
         {
-            static readonly string[] Vars = { "XDG_CONFIG_HOME", "XDG_DATA_HOME", "STUB_DEVICE_FILE" };
-            readonly Dictionary<string, string> alt = new Dictionary<string, string>();
-            readonly List<string> angelegt = new List<string>();
-            readonly string temp, geraet;
-            public readonly string Slots;
-            public readonly Form F;
+            readonly CalteLorTests.Prog p;
 
             public Anlage(string prog, string geraete = Geraete, int verzoegerung = 0)
             {
-                bool oc29 = prog == "oc29";
-                temp = Path.Combine(Path.GetTempPath(), "trigger-" + Guid.NewGuid().ToString("N"));
-                foreach (string v in Vars) alt[v] = Environment.GetEnvironmentVariable(v);
-                Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(temp, "config"));
-                Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(temp, "data"));
-                geraet = Path.Combine(temp, "device.txt");
-                Environment.SetEnvironmentVariable("STUB_DEVICE_FILE", geraet);
-                string daten = oc29 ? Path.Combine(temp, "data", "pelmevex OC29 Software") : Path.Combine(temp, "config", "X.Lite ProCap");
-                string bin = Path.GetDirectoryName((oc29 ? typeof(oc29::CalteLor.Main) : typeof(xlite::CalteLor.Main)).Assembly.Location);
-                Slots = Path.Combine(temp, "slots") + "/";
-                Directory.CreateDirectory(Path.Combine(daten, "ProtokollConfig"));
-                Directory.CreateDirectory(Slots);
-                File.Copy(Path.Combine(bin, "SprachDatenbank.xml"), Path.Combine(daten, "SprachDatenbank.xml"));
-                XDocument ud = XDocument.Load(Path.Combine(bin, "UserData.xml"));
-                ud.Root.Element("PathSlotsStandard").Value = "false";
-                ud.Root.Element("PathSlots").Value = Slots;
-                ud.Root.Element("Verzoegerung").Value = "250"; // live view: fewer frames drawn beside the recording
-                ud.Save(Path.Combine(daten, "UserData.xml"));
-                foreach (KeyValuePair<string, string[]> k in Konfig)
-                    new XElement("body", new[] { "ProtBasisDaten", "ProtBasisStart", "ProtBasisReady", "ProtBasisStop", "ProtSignal1", "ProtSignal2", "ProtSignal3" }
-                        .Select((n, i) => new XElement(n, k.Value[i + 1])),
-                        new XElement("ProtSignal1Type", "B"), new XElement("ProtSignal2Type", "D"), new XElement("ProtSignal3Type", "I"),
-                        new XElement("TriggerVerzoegerung", verzoegerung)).Save(Path.Combine(daten, "ProtokollConfig", k.Key + ".xml"));
-                File.WriteAllText(geraet, geraete);
-                Daneben(bin, Application.StartupPath, "pelmevex.ico", "pelmevexLogo.png");
-                Daneben(bin, Environment.CurrentDirectory, "Play.png", "Pause.png");
-                if (!File.Exists("LogFile.txt")) angelegt.Add(Path.GetFullPath("LogFile.txt"));
-                F = oc29 ? (Form)new oc29::CalteLor.Main() : new xlite::CalteLor.Main();
-                F.Show();
-                Application.DoEvents();
-                // behind the licence check: as after a successful CamMainConnect
-                Assert.True((bool)G(F, "bFlagximea"));
-                foreach (Form f in Application.OpenForms.Cast<Form>().Where(x => x.GetType().Name == "frmFreischalten").ToList()) f.Close();
-                C<ToolStripStatusLabel>("statBarCamConnect").BackColor = Color.Green;
-                F.GetType().GetField("bFlagCamError", BF).SetValue(F, false);
-                M(F, "SetAnsicht");
-            }
-
-            void Daneben(string bin, string ziel, params string[] namen)
-            {
-                foreach (string n in namen.Where(n => !File.Exists(Path.Combine(ziel, n))))
+                p = new CalteLorTests.Prog(prog, null, x =>
                 {
-                    File.Copy(Path.Combine(bin, n), Path.Combine(ziel, n));
-                    angelegt.Add(Path.Combine(ziel, n));
-                }
+                    x.Setze("Verzoegerung", "250"); // live view: fewer frames drawn beside the recording
+                    Directory.CreateDirectory(Path.Combine(x.Daten, "ProtokollConfig"));
+                    foreach (KeyValuePair<string, string[]> k in Konfig)
+                        new XElement("body", new[] { "ProtBasisDaten", "ProtBasisStart", "ProtBasisReady", "ProtBasisStop", "ProtSignal1", "ProtSignal2", "ProtSignal3" }
+                            .Select((n, i) => new XElement(n, k.Value[i + 1])),
+                            new XElement("ProtSignal1Type", "B"), new XElement("ProtSignal2Type", "D"), new XElement("ProtSignal3Type", "I"),
+                            new XElement("TriggerVerzoegerung", verzoegerung)).Save(Path.Combine(x.Daten, "ProtokollConfig", k.Key + ".xml"));
+                    File.WriteAllText(x.Geraet, geraete);
+                });
+                p.HinterDerPruefung("bFlagximea");
             }
 
-            public T C<T>(string name) { return (T)G(F, name); }
+            public Form F { get { return p.F; } }
+
+            public string Slots { get { return p.Slots; } }
+
+            string geraet { get { return p.Geraet; } }
+
+            public T C<T>(string name) { return p.C<T>(name); }
 
             public CheckBox Automatik { get { return C<CheckBox>("btnKommStart"); } }
 
-            public string Msg(int n) { return (string)M(F, "GetMessageString", n); }
+            public string Msg(int n) { return p.Msg(n); }
 
             /// <summary>The messages shown so far (StatusMessageShow logs each into LogFile.txt).</summary>
             public List<string> Meldungen()
@@ -187,7 +146,7 @@ namespace Tests
             /// <summary>Ring buffer of 10 s; Mono's memory counter reads 0, so the memory limit goes below it.</summary>
             public void Ringpuffer()
             {
-                F.GetType().GetField("iSpeichernutzungLimit", BF).SetValue(F, -1);
+                S(F, "iSpeichernutzungLimit", -1);
                 C<RadioButton>("rdbAufnDauerEinhs").Checked = true;
                 C<TextBox>("txtDauerAufnahmeNOL").Text = "10";
                 M(F, "txtDauerAufnahme_Leave", null, EventArgs.Empty);
@@ -202,23 +161,16 @@ namespace Tests
                     // the trigger, recording and saving threads touch the window: let them end before it goes
                     if (!F.IsDisposed && Automatik.Checked) Automatik.Checked = false;
                     // the signal thread ends with a recording only; automatic mode off leaves it reading
-                    F.GetType().GetField("bFlagSignaleAufzeichnen", BF).SetValue(F, false);
+                    S(F, "bFlagSignaleAufzeichnen", false);
                     DateTime ende = DateTime.Now.AddSeconds(10);
                     while (new[] { "thRead", "thAufnahme", "thSpeichern" }.Any(n => G(F, n) != null && ((Thread)G(F, n)).IsAlive) && DateTime.Now < ende)
                     {
                         Thread.Sleep(20);
                     }
-                    if (!F.IsDisposed) F.Close();
-                    M(F, "CamDisconnect");
-                    ((Form)G(F, "frmUser")).Dispose();
-                    F.Dispose();
-                    Application.DoEvents();
                 }
                 finally
                 {
-                    foreach (string v in Vars) Environment.SetEnvironmentVariable(v, alt[v]);
-                    foreach (string f in angelegt) File.Delete(f);
-                    try { Directory.Delete(temp, true); } catch (IOException) { }
+                    p.Dispose();
                 }
             }
         }
