@@ -261,9 +261,12 @@ namespace Tests
                 Assert.False(p.C<CheckBox>("btnKommStart").Enabled);
                 p.C<TextBox>("txtSpeicherNutzungLimitNOL").Text = "2000";
                 M(p.F, "txtSpeicherNutzungLimit_Leave", null, EventArgs.Empty);
+                p.C<RadioButton>("rdbPathSlotsStandard").Checked = true;
             }
             finally { p.Behalten = true; p.Dispose(); }
             Assert.Equal("2000", p.UserData("PufferLimit").Value);
+            // the standard slot folder is the one the program itself reads at its next start
+            Assert.Equal(Environment.GetFolderPath(Environment.SpecialFolder.Personal) + (p.Oc29 ? @"\pelmevex OC29 Software\" : @"\X.Lite ProCap\"), p.UserData("PathSlots").Value);
             Directory.Delete(p.Temp, true);
         }
 
@@ -433,11 +436,10 @@ namespace Tests
         [Theory, InlineData("xlite"), InlineData("oc29")]
         public void Videoexport_Avi(string prog)
         {
-            // a colour camera: libgdiplus cannot clone an 8-bit indexed frame into 32 bpp for the labels
-            Prog p = Start(prog, "basler\ncamera.iscolor=1").HinterDerPruefung();
+            // a mono camera (8-bit indexed frames, which libgdiplus does not clone into 32 bpp for the labels)
+            Prog p = Start(prog, "basler").HinterDerPruefung();
             try
             {
-                p.C<CheckBox>("chbFarbbild").Checked = true;
                 p.Aufnehmen(true, 1);
                 p.C<ComboBox>("cobSelAufnahmeMainNOL").SelectedIndex = 1;
                 string avi = Path.Combine(p.Temp, "video.avi");

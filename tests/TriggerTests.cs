@@ -39,15 +39,15 @@ namespace Tests
         {
             { "ADS", new[] { "0", "851", "MAIN.bStart", "MAIN.bReady", "MAIN.bStop", "MAIN.bKlappe", "MAIN.fDruck", "MAIN.nTakt" } },
             { "S7", new[] { "1", "127.0.0.1 0 1", "5 0 0", "5 0 1", "5 0 2", "5 1 0", "5 10", "5 20" } },
-            { "BR", new[] { "2", "127.0.0.1", "Presse bStart", "Presse bReady", "bStop", "Presse bKlappe", "Presse fDruck", "nTakt" } },
+            { "BR", new[] { "2", "127.0.0.1", "Presse bStart", "Presse bReady", "Halle bStop", "Presse bKlappe", "Halle fDruck", "nTakt" } },
         };
 
         // The stand-in devices: ximea camera (line1 = digital input, line2 = ready output), one PLC of each kind.
         const string Geraete = "camera=ximea\ncamera.serial=40112233\ncamera.line1=0\ncamera.line2=0\n"
             + "ads.port=851\nads.MAIN.bStart=False\nads.MAIN.bReady=False\nads.MAIN.bStop=False\nads.MAIN.bKlappe=True\nads.MAIN.fDruck=12.5\nads.MAIN.nTakt=42\n"
             + "s7.ip=127.0.0.1\ns7.132.5.0.0=0\ns7.132.5.0.1=0\ns7.132.5.0.2=0\ns7.132.5.1.0=1\ns7.132.5.10=12.5\ns7.132.5.20=42\n"
-            + "pvi.cpu.127.0.0.1.runtime=A4.08\npvi.127.0.0.1.Presse.bStart=0\npvi.127.0.0.1.Presse.bReady=False\npvi.127.0.0.1.bStop=0\n"
-            + "pvi.127.0.0.1.Presse.bKlappe=True\npvi.127.0.0.1.Presse.fDruck=12.5\npvi.127.0.0.1.nTakt=42\n";
+            + "pvi.cpu.127.0.0.1.runtime=A4.08\npvi.127.0.0.1.Presse.bStart=0\npvi.127.0.0.1.Presse.bReady=False\npvi.127.0.0.1.Halle.bStop=0\n"
+            + "pvi.127.0.0.1.Presse.bKlappe=True\npvi.127.0.0.1.Halle.fDruck=12.5\npvi.127.0.0.1.nTakt=42\n";
 
         // Device-state keys of start, ready and stop per interface.
         static readonly Dictionary<string, string[]> Signal = new Dictionary<string, string[]>
@@ -55,7 +55,7 @@ namespace Tests
             { "Digital", new[] { "camera.line1", "camera.line2", "camera.line1" } },
             { "ADS", new[] { "ads.MAIN.bStart", "ads.MAIN.bReady", "ads.MAIN.bStop" } },
             { "S7", new[] { "s7.132.5.0.0", "s7.132.5.0.1", "s7.132.5.0.2" } },
-            { "BR", new[] { "pvi.127.0.0.1.Presse.bStart", "pvi.127.0.0.1.Presse.bReady", "pvi.127.0.0.1.bStop" } },
+            { "BR", new[] { "pvi.127.0.0.1.Presse.bStart", "pvi.127.0.0.1.Presse.bReady", "pvi.127.0.0.1.Halle.bStop" } },
         };
 
         /// <summary>One program in its own folders with the stand-in devices, set up as after a successful camera connect.</summary>

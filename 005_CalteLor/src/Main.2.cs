@@ -71,7 +71,7 @@ namespace CalteLor
                 img = new Bitmap(ms);
 
                 cloneRect = new Rectangle(0, 0, img.Width, img.Height);
-                cloneBitmap = img.Clone(cloneRect, System.Drawing.Imaging.PixelFormat.Format32bppRgb);
+                cloneBitmap = new Bitmap(img).Clone(cloneRect, System.Drawing.Imaging.PixelFormat.Format32bppRgb);
                 sSignals = ByteArrayToString(SignalDataBuffer);
                 sSignals = sSignals.TrimEnd(';');
 

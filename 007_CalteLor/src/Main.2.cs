@@ -152,7 +152,7 @@ namespace CalteLor
             Bitmap img;
             Graphics fwimg = this.CreateGraphics();
             Rectangle rectDimension = new Rectangle(0, 0, imgOrig.Width, imgOrig.Height);
-            img = imgOrig.Clone(rectDimension, System.Drawing.Imaging.PixelFormat.Format32bppRgb);
+            img = new Bitmap(imgOrig).Clone(rectDimension, System.Drawing.Imaging.PixelFormat.Format32bppRgb);
             using (fwimg = Graphics.FromImage(img))
 
             {
@@ -316,7 +316,7 @@ namespace CalteLor
                             //Video exportieren
                             if (bExportVid == true)
                             {
-                                Bitmap img = ImgPuffer[iPufferBildzuordnung[i]].Clone(aoi, System.Drawing.Imaging.PixelFormat.Format32bppRgb);
+                                Bitmap img = new Bitmap(ImgPuffer[iPufferBildzuordnung[i]]).Clone(aoi, System.Drawing.Imaging.PixelFormat.Format32bppRgb);
 
                                 using (fwimg = Graphics.FromImage(img))
                                 {
@@ -477,7 +477,11 @@ namespace CalteLor
             bool bEnable = btnSpeichern.Enabled;
 
             btnSpeichern.Enabled = false;
+#if PELMEVEX
+            sPathSlots = Environment.GetFolderPath(Environment.SpecialFolder.Personal) + @"\pelmevex OC29 Software\";
+#else
             sPathSlots = Environment.GetFolderPath(Environment.SpecialFolder.Personal) + @"\X.Lite ProCap\";
+#endif
             txtPathSlotsNOL.Text = sPathSlots;
             btnPathSlotsChange.Enabled = false;
 

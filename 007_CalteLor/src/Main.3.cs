@@ -595,6 +595,7 @@ namespace CalteLor
 						{
 							if (iArrCount == 2)
 							{
+								iTaskIndex = 0;
 								for (iTemp = 1; iTemp <= 6; iTemp++)
 								{
 									try
@@ -635,6 +636,7 @@ namespace CalteLor
 						}
 						else if (iArrCount == 2)
 						{
+							iTaskIndex = 0;
 							for (iTemp = 1; iTemp <= 6; iTemp++)
 							{
 								try
@@ -646,9 +648,9 @@ namespace CalteLor
 							}
 							if (iTaskIndex == 0)
 							{
-								iTaskIndex = i;
-								BRTask[i] = new VALVINOR.AN.PviServices.Task(BRCpu, arrSiem[0]);
-								BRTask[i].Connect();
+								iTaskIndex = i + 3;
+								BRTask[i + 3] = new VALVINOR.AN.PviServices.Task(BRCpu, arrSiem[0]);
+								BRTask[i + 3].Connect();
 							}
 							BRVarSignale[i] = new VALVINOR.AN.PviServices.Variable(BRTask[iTaskIndex], arrSiem[1]);
 						}

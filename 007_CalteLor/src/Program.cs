@@ -94,7 +94,7 @@ namespace CalteLor
                 bmp = new System.Drawing.Bitmap(ms);
 
                 R = new Rectangle(0, 0, bmp.Width, bmp.Height);
-                bmp2 = bmp.Clone(R, System.Drawing.Imaging.PixelFormat.Format32bppRgb);
+                bmp2 = new System.Drawing.Bitmap(bmp).Clone(R, System.Drawing.Imaging.PixelFormat.Format32bppRgb);
 
                 TextImage = ByteArrayToString(InfoArray);
 
