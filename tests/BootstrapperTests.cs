@@ -128,14 +128,25 @@ namespace Tests
         }
 
         [Theory]
-        [InlineData("/quiet", 3010, "")]
-        [InlineData("/quiet /burn.runonce", 0, "The setup is started after reboot caused by the prerequisite.")]
-        public void Resume_RebootPendingQuits_RebootGoesOn(string commandLine, int exitCode, string logged)
+        [InlineData("/quiet", "<BurnState Resume=\"RebootPending\" />", 3010, "")]
+        [InlineData("/quiet /burn.runonce", "<BurnState />", 0, "The setup is started after reboot caused by the prerequisite.")]
+        [InlineData("", "<BurnState Resume=\"Reboot\" RestartPackage=\"Driver\"><Bundle Id=\"{6A3C1E52-0A6B-4C37-9E35-8B3AA0D1C001}\"><Package Id=\"Driver\" /></Bundle></BurnState>", 0,
+            "The setup is resumed after reboot caused by the package 'Driver'. The installation process will continue now.")]
+        public void Resume_RebootPendingQuits_RebootGoesOn(string commandLine, string state, int exitCode, string logged)
         {
-            File.WriteAllText(this.StateFile, commandLine.Contains("runonce") ? "<BurnState />" : "<BurnState Resume=\"RebootPending\" />");
-            Assert.Equal(exitCode, this.Run(commandLine));
+            File.WriteAllText(this.StateFile, state);
+            bool wizard = commandLine.Length == 0;
+            string packages = wizard ? "<Package Id=\"Runtime\" Duration=\"1500\" /><Package Id=\"Driver\" RestartRequired=\"yes\" /><Package Id=\"Usb\" />" : "<Package Id=\"Runtime\" Duration=\"50\" />";
+            Assert.Equal(exitCode, this.Run(commandLine, packages, wizard ? string.Empty : null));
             Assert.Contains(logged, this.log);
             Assert.Equal(exitCode == 0, this.State.Contains("Package Id=\"Runtime\""));
+            if (wizard)
+            {
+                // the wizard goes on with the installation at the progress page, not at the license
+                Assert.StartsWith("page:ProgressPage|Installing Pylon", this.Seen);
+                Assert.Contains("page:FinishPage|Setup Complete|All done!|The pylon 6 Runtime 6.2.0.1 installation was successful!", this.Seen);
+                Assert.Contains("Package Id=\"Usb\"", this.State);
+            }
         }
 
         [Fact]

@@ -79,7 +79,7 @@ namespace Pylon.Setup.Redistributable.BA
                 return;
             }
 
-            bool direct = this.settingsService.StartupDisplayMode == DisplayMode.Unattended || this.settingsService.StartupInstallMode != InstallMode.Install;
+            bool direct = this.settingsService.StartupDisplayMode == DisplayMode.Unattended || this.settingsService.StartupInstallMode != InstallMode.Install || this.settingsService.IsRebootMode;
             this.ShowPage(direct ? PageIndex.Progress : PageIndex.LicenseAgreement);
         }
 
