@@ -356,7 +356,7 @@ namespace Tests
   <Info Type='STRING' Reader='ReadSTRING' Writer='WriteSTRING'/></Methods>
  <Sections>
   <SectionInfo ID='M' FromVersion='1.00.0' ToVersion='1.99.9'><Section ID='Head' Number='1' Path='/Binary/Head/Section'/>
-   <Section ID='Body' Number='2' Path='/Binary/Body/Section' Requires='Head'/></SectionInfo>
+   <Section ID='Body' Number='2' Path='/Binary/Body/Section' Requires='Head'/><Section ID='More' Number='3' Path='/Binary/More/Section'/></SectionInfo>
   <SectionInfo ID='Newer' FromVersion='2.00.0'><Section ID='Head' Number='1' Path='/Binary/Head/Section'/></SectionInfo>
  </Sections>
  <Head>
@@ -369,6 +369,8 @@ namespace Tests
  <Body><Section><Entry ID='Words' Method='STRING' Length='8' Term='NULL'/>
   <Entry ID='Pair' Method='Group' Repeat='2'><Entry ID='A' Method='USINT'/><Entry ID='B' Method='USINT'/></Entry>
   <Entry ID='Tail' Method='USINT' Repeat='ExternalList/Count'/></Section></Body>
+ <More><Section><Entry ID='Words' Method='STRING' Length='8' Term='NULL'/><Entry ID='Short' Method='STRING' Length='2'/>
+  <Entry ID='One' Method='STRING' Length='1'/><Entry ID='Pair' Method='Group' Repeat='1'><Entry ID='V' Method='USINT' Repeat='2'/></Entry></Section></More>
 </Binary>";
 
         static readonly byte[] HeadBytes = { 2, 0, 0, 5, 0xFF, 0xFE, (byte)'a', (byte)'b', 0, (byte)'x', (byte)'y', (byte)'z', 0, 0, 0, 0x40, 0, 0, 0, 0, 0 };
@@ -443,6 +445,20 @@ namespace Tests
 
             Assert.Equal("Pair=[[A=1 B=2],[A=3 B=4]] Tail=[7,8] Words=\"on off\"", Show(body));
             Assert.Equal(2, ((StringCollection)body["Words"]).Count);
+        }
+
+        // A fixed string that is also NULL-terminated is written (all its words), a longer value is cut to its length,
+        // a string of length one is read, and a repeated field in a group keeps its own ID.
+        [Fact]
+        public void IntelliBinReaderWriter_FixedStringsAndGroupFields()
+        {
+            var reader = Reader("More", "");
+
+            RecordList records = Read(reader, new byte[] { (byte)'o', (byte)'n', 0, (byte)'o', (byte)'f', (byte)'f', 0, 0, (byte)'a', (byte)'b', (byte)'c', 5, 6 });
+            Assert.Equal("One=\"c\" Pair=[V=[5,6]] Short=\"ab\" Words=\"on off\"", Show(records));
+
+            records["Short"] = new StringCollection { "xyz" };
+            Assert.Equal(new byte[] { (byte)'o', (byte)'n', (byte)' ', (byte)'o', (byte)'f', (byte)'f', 0, 0, (byte)'x', (byte)'y', (byte)'c' }, Bytes(reader.WriteData(records)));
         }
 
         [Theory]

@@ -322,6 +322,32 @@ namespace Tests
             }
         }
 
+        // Job 8: an adapter of the connected CPU that SNMP shows offline: the boot state is the CPU's boot mode.
+        [Fact]
+        public void SnmpCpu_AdapterOfflineWhileConnected_TakesTheCpuBootMode()
+        {
+            Device(Adapter(AdapterB, "127.0.0.6", "plc6", 6, 50, 1).Concat(new[] { "pvi.cpu.127.0.0.5.runtime=A4.08", "pvi.cpu.127.0.0.5.bootmode=Service" }).ToArray());
+            var service = new Service("SnmpTest");
+            service.Connect();
+            Assert.True(Until(() => service.IsConnected, 5000));
+            var snmp = new SnmpCommunication();
+            snmp.BootModeChanged += (s, e) => Log("Boot " + e.BootState);
+            try
+            {
+                Assert.True(snmp.ConnectCpu(service, "SNMP_Cpu", new ConParams("TcpIp", DeviceParam, "/DAIP=127.0.0.5 /PT=11169", PviLine.ANSL), 0));
+                Thread.Sleep(1500);
+                Set(Adapter(AdapterA, "127.0.0.5", "plc5", 5, 0, 0));
+
+                WaitFor("Boot");
+                Assert.Equal(new[] { "Boot ReadyService" }, Events);
+                Assert.True(snmp.RemoveCpu());
+            }
+            finally
+            {
+                service.Dispose();
+            }
+        }
+
         // Job 8: two adapters that answer for one CPU are an error.
         [Fact]
         public void SnmpCpu_TwoAdaptersForOneCpu_IsAnError()

@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.ComponentModel;
@@ -135,7 +136,7 @@ namespace VALVINOR.AN.Diagnostics
         }
 
         pWriter.WriteStartElement(id);
-        object[] values = data[id] as object[];
+        object[] values = (data[id] is ArrayList) ? ((ArrayList)data[id]).ToArray() : data[id] as object[];
         if (values != null)
         {
           foreach (object value in values)
@@ -153,7 +154,7 @@ namespace VALVINOR.AN.Diagnostics
       }
     }
 
-    private static string ValueText(object pValue)
+    protected static string ValueText(object pValue)
     {
       StringCollection strings = pValue as StringCollection;
       if (strings != null)

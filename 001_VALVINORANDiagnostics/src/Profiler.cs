@@ -249,13 +249,14 @@ namespace VALVINOR.AN.Diagnostics
           return (false);
         }
 
+        BRModule sourceModule = null;
         try
         {
           // First of all the profiler version needs to be identified
           // If data module, which was generated with DALVIRO Automation Runtime greater than 4.28, found the version needs to be extracted from the BRModule
 
           this.filePath = pFilePath;
-          BRModule sourceModule = new BRModule(pFilePath);
+          sourceModule = new BRModule(pFilePath);
           if (!sourceModule.Load()) // Read VALVINOR module
           {
             ShowFileError(this.filePath, -1, ProfilerResources.ErrorNoBrModule);
@@ -473,10 +474,13 @@ namespace VALVINOR.AN.Diagnostics
               }
             }
           }
+          sourceModule.Close();
         }
         catch (Exception ex)
         {
           Statics.TraceException(ex);
+          if (sourceModule != null)
+            sourceModule.Close();
           sectionData.Clear();
           return (false);
         }
@@ -486,6 +490,7 @@ namespace VALVINOR.AN.Diagnostics
 
       private bool LoadXMLFile(String pFilePath, BackgroundWorker pWorker, DoWorkEventArgs pEventArgs)
       {
+        XmlTextReader reader = null;
         try
         {
           // At first the xml file needs to read out here manually,
@@ -493,7 +498,7 @@ namespace VALVINOR.AN.Diagnostics
           // The progress bar for this needs to bo set also manualy
           string ARVersion = string.Empty;
 
-          XmlTextReader reader = new XmlTextReader(pFilePath);
+          reader = new XmlTextReader(pFilePath);
           reader.WhitespaceHandling = WhitespaceHandling.None;
           reader.XmlResolver = null;
           int oldProgress = 0;
@@ -623,6 +628,8 @@ namespace VALVINOR.AN.Diagnostics
         catch(Exception ex)
         {
           Statics.TraceException(ex);
+          if (reader != null)
+            reader.Close();
           sectionData.Clear();
           return (false);
         }
@@ -735,7 +742,8 @@ namespace VALVINOR.AN.Diagnostics
           if (module.DependencySection != null)
           {
             // Set hardware dependencies
-            if (Statics.CompareModuleVersions(this.version, Profiler.Version4001) <= 0)
+            if (Statics.CompareModuleVersions(this.version, Profiler.Version4001) <= 0 &&
+                Statics.CompareModuleVersions(this.version, Profiler.Version3000) > 0)
             {
               if (this.systemGeneration == TargetType.SG4)
               {
@@ -785,7 +793,8 @@ namespace VALVINOR.AN.Diagnostics
           IntelliBinReaderWriter dataWriter = new IntelliBinReaderWriter(this.configurationFilePath, this.Version);
           dataWriter.Configure(dataWriter.Modules["Configuration"]["Data"].Path, systemGenerationString);
 
-          Directory.CreateDirectory(pFilePath.Substring(0, pFilePath.LastIndexOf("\\")));
+          if (pFilePath.Contains("\\"))
+            Directory.CreateDirectory(pFilePath.Substring(0, pFilePath.LastIndexOf("\\")));
           writer = new XmlTextWriter(pFilePath, Encoding.UTF8);
           writer.Formatting = Formatting.Indented;
 
@@ -794,7 +803,7 @@ namespace VALVINOR.AN.Diagnostics
           writer.WriteProcessingInstruction("Profiler", "Version=" + this.version);
           writer.WriteStartElement("ProfilerConfiguration", "http://br.example/AS/XmlGrid");
           writer.WriteStartElement("MemTypeConfig");
-          writer.WriteAttributeString("Value", Convert.ToString(this.sectionData["APIInfo"]["MemTypeConfig"]));
+          writer.WriteAttributeString("Value", ValueText(this.sectionData["APIInfo"]["MemTypeConfig"]));
           writer.WriteEndElement();
           writer.WriteStartElement("ARVersion");
 
@@ -907,7 +916,8 @@ namespace VALVINOR.AN.Diagnostics
 
         try
         {
-          Directory.CreateDirectory(pFilePath.Substring(0, pFilePath.LastIndexOf("\\")));
+          if (pFilePath.Contains("\\"))
+            Directory.CreateDirectory(pFilePath.Substring(0, pFilePath.LastIndexOf("\\")));
 
           if (!pFilePath.ToLower().EndsWith(".xpc") &&          // Profiler module configuration 
               !pFilePath.ToLower().EndsWith(".pc"))             // PV Manager file association

@@ -141,7 +141,7 @@ namespace VALVINOR.AN.Diagnostics.Helpers
 					this.Write(buffer);
 					this.Write((byte)0);
 				}
-				else if (pProperties == StringProperties.MaxLength)
+				else if ((pProperties & StringProperties.MaxLength) == StringProperties.MaxLength)
 				{
 					int length = 34;
 					try
@@ -163,7 +163,7 @@ namespace VALVINOR.AN.Diagnostics.Helpers
 					byte[] temp = new byte[length];
 					if (buffer.Length > 0)
 					{
-						for (int i = 0; i < buffer.Length; i++)
+						for (int i = 0; i < buffer.Length && i < length; i++)
 						{
 							temp[i] = buffer[i];
 						}
@@ -562,7 +562,7 @@ namespace VALVINOR.AN.Diagnostics.Helpers
 						properties |= StringProperties.MaxLength;
 						length = this.FindCounterRecord(pRecord, reader["Length"] as string);
 
-						if (length == 1)
+						if (length == 1 && recordList != null)
 						{
 							length = this.FindCounterRecord(recordList, reader["Length"] as string);
 						}
@@ -633,7 +633,7 @@ namespace VALVINOR.AN.Diagnostics.Helpers
 						}
 						else
 						{
-							recordList.Add(repeatID, result);
+							recordList.Add(elementID, result);
 						}
 					}
 					else
@@ -1019,7 +1019,9 @@ namespace VALVINOR.AN.Diagnostics.Helpers
 							}
 							if (values.Count > 0)
 							{
-								parameters[0] = values[0];
+								string[] entries = new string[values.Count];
+								values.CopyTo(entries, 0);
+								parameters[0] = string.Join(" ", entries);
 							}
 							else
 							{

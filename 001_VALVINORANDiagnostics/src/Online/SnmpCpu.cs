@@ -839,6 +839,7 @@ namespace VALVINOR.AN.Diagnostics.Online
             }
             catch
             {
+                _targetType = string.Empty;
             }
 
             _targetType = _targetType.Trim();
@@ -849,6 +850,7 @@ namespace VALVINOR.AN.Diagnostics.Online
             }
             catch
             {
+                _targetRuntimeVersion = string.Empty;
             }
 
             _targetRuntimeVersion = _targetRuntimeVersion.Trim();
@@ -895,7 +897,8 @@ namespace VALVINOR.AN.Diagnostics.Online
                     }
                     break;
                 case Action.Disconnect:
-                    this.snmpService.Disconnect();
+                    if (this.snmpService != null)
+                        this.snmpService.Disconnect();
                     break;
             }
         }
@@ -994,6 +997,7 @@ namespace VALVINOR.AN.Diagnostics.Online
             {
                 if (this.snmpDeviceList.ContainsPrimaryKey(networkAdapter.MACAddress))
                 {
+                    networkAdapter.SearchCompleted -= OnNetworkAdapterSearchCompleted;
                     duplicatePrimaryKey = true;
                     this.BootState = BootState.Error;
                     base.Connect();
@@ -1049,7 +1053,7 @@ namespace VALVINOR.AN.Diagnostics.Online
                         if (!UpdateBootState(true) || this.BootState == BootState.Offline)
                         {
                             DeinitializeSnmpService();
-                            GetMappedBootMode();
+                            this.BootState = GetMappedBootMode();
                         }
                     }
 

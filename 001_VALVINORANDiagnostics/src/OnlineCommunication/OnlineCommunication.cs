@@ -24,6 +24,7 @@ namespace VALVINOR.AN.Diagnostics.OnlineCommunication
         #region Konstanten
 
         private const int SnmpTimeout = 0;
+        private const int PartnerCpuConnectTimeout = 10000;
         private const string SNMPCpuName = "SNMP_Cpu";
 
         private const int ErrorChangeConnectionToSameConnection = 4804;
@@ -529,7 +530,7 @@ namespace VALVINOR.AN.Diagnostics.OnlineCommunication
                     connectedEvent.Set();
                 };
                 this.partnerCpu.Connect();
-                connectedEvent.WaitOne();
+                connectedEvent.WaitOne(PartnerCpuConnectTimeout);
                 return partnerCpu;
             }
         }
