@@ -129,8 +129,9 @@ namespace Tests
             Assert.Equal(ActionResult.Success, ManagedCustomActions.CustomActions.ExecDPInstRollback(session));
             Assert.Equal("/u", File.ReadAllText("args.txt").Trim());
 
-            Session missing = NewSession("CustomActionData=P_Executable=./none.exe;P_ArgumentsRollback=");
-            Assert.Equal(ActionResult.Success, ManagedCustomActions.CustomActions.ExecDPInstRollback(missing));
+            Session missing = NewSession("CustomActionData=P_Executable=./none.exe;P_Arguments=;P_ArgumentsRollback=");
+            Assert.Equal(ActionResult.Failure, ManagedCustomActions.CustomActions.ExecDPInst(missing));
+            Assert.Equal(ActionResult.Failure, ManagedCustomActions.CustomActions.ExecDPInstRollback(missing));
             Assert.Contains(missing.LogLines, l => l.StartsWith("Could not start process."));
         }
 

@@ -74,7 +74,7 @@ namespace GigEPerformanceCustomActions
                 List<ManagementObject> list = new List<ManagementObject>();
                 foreach (ManagementObject objAdapter in adapterClass.GetInstances()) {
                     String driver = (String) objAdapter["DriverName"];
-                    if (driver.Contains("baslergevk.sys"))
+                    if (driver != null && driver.Contains("baslergevk.sys"))
                         list.Add(objAdapter);
                 }
 
@@ -87,7 +87,7 @@ namespace GigEPerformanceCustomActions
                     if (index > 0)
                         name = name + " #" + index;
 
-                    String regPath = "\"HKLM\\SYSTEM\\ControlSet001\\Enum\\" + deviceId + "\"";
+                    String regPath = "\"HKLM\\SYSTEM\\CurrentControlSet\\Enum\\" + deviceId + "\"";
 
                     String arguments = "REG add " + regPath + " /v FriendlyName /t REG_SZ /d \"" + name + "\" /f";
 
@@ -115,6 +115,10 @@ namespace GigEPerformanceCustomActions
                     {
                         session.Log(string.Format("Could not start process. Error = '{0}'", ex.Message));
                         return ActionResult.Failure;
+                    }
+                    finally
+                    {
+                        myProcess.Dispose();
                     }
 
                     index++;

@@ -101,10 +101,10 @@ namespace ManagedCustomActions
             string Executable = session.CustomActionData["P_Executable"];
             string Arguments = session.CustomActionData["P_Arguments"];
 
-            internalExecuteDPInst(session, Executable, Arguments);
+            ActionResult result = internalExecuteDPInst(session, Executable, Arguments);
 
             session.Log("End ExecDPinst");
-            return ActionResult.Success;
+            return result;
         }
 
         [CustomAction]
@@ -114,10 +114,10 @@ namespace ManagedCustomActions
             string Executable = session.CustomActionData["P_Executable"];
             string Arguments = session.CustomActionData["P_ArgumentsRollback"];
 
-            internalExecuteDPInst(session, Executable, Arguments);
+            ActionResult result = internalExecuteDPInst(session, Executable, Arguments);
 
             session.Log("End exec DPinstRollback");
-            return ActionResult.Success;
+            return result;
         }
 
         private static ActionResult internalExecuteDPInst(Session session, string Executable, string Arguments)
@@ -136,6 +136,7 @@ namespace ManagedCustomActions
             catch (Exception e)
             {
                 session.Log(string.Format("Could not start process. Error = '{0}'",e.Message));
+                p.Dispose();
                 return ActionResult.Failure;
             }
 
@@ -144,6 +145,7 @@ namespace ManagedCustomActions
             if ((p.ExitCode & 0x80000000L) != 0L)
             {
                 session.Log(string.Format("Could not install driver package (dpinst error code 0x{0:x}", p.ExitCode));
+                p.Dispose();
                 return ActionResult.Failure;
             }
 
@@ -156,6 +158,7 @@ namespace ManagedCustomActions
                 myKey.SetValue("CA_Reboot_Requested", 1, RegistryValueKind.DWord);
                 myKey.Close();
             }
+            p.Dispose();
             session.Log("End exec dpinst.exe");
             return ActionResult.Success;
         }
@@ -216,9 +219,10 @@ namespace ManagedCustomActions
 
         private static bool ExtractFile(Session session, string fileName, string binaryTableId)
         {
+            View bintableview = null;
             try
             {
-                View bintableview = session.Database.OpenView("SELECT Data FROM Binary WHERE Name = ?");
+                bintableview = session.Database.OpenView("SELECT Data FROM Binary WHERE Name = ?");
                 bintableview.Execute(new Record(binaryTableId));
                 Record record = bintableview.Fetch();
                 Stream dataStream = record.GetStream("Data");
@@ -245,6 +249,8 @@ namespace ManagedCustomActions
             catch (Exception e)
             {
                 session.Log(string.Format("Could not read data from the binary table. Error = '{0}'", e.Message));
+                if (bintableview != null)
+                    bintableview.Close();
                 return false;
             }
         }
