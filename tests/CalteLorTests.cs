@@ -262,6 +262,15 @@ namespace Tests
                 p.C<TextBox>("txtSpeicherNutzungLimitNOL").Text = "2000";
                 M(p.F, "txtSpeicherNutzungLimit_Leave", null, EventArgs.Empty);
                 p.C<RadioButton>("rdbPathSlotsStandard").Checked = true;
+
+                // a recording in the standard folder that can't be opened: message 27, no new try on the same folder
+                // (the standard folder lies in HOME, which Mono reads once a process: the test folder stands for it)
+                string standard = (string)G(p.F, "sPathSlots");
+                S(p.F, "sPathSlots", p.Slots);
+                System.Diagnostics.Process.Start("ln", "-s fehlt.pcr " + Path.Combine(p.Slots, "Rec1.pcr")).WaitForExit();
+                M(p.F, "txtSlotsAnzahl_Leave", null, EventArgs.Empty);
+                Assert.Equal(p.Msg(27), p.Meldung);
+                S(p.F, "sPathSlots", standard);
             }
             finally { p.Behalten = true; p.Dispose(); }
             Assert.Equal("2000", p.UserData("PufferLimit").Value);
@@ -328,6 +337,15 @@ namespace Tests
         [Theory, InlineData("xlite"), InlineData("oc29")]
         public void Kameraeinstellungen_ErreichenKamera_FalscheEingabe38und39(string prog)
         {
+            // an IDS camera whose longest exposure (40 ms at 25 fps) is above 32.7 ms: its ranges are read, then comes the unlock check
+            Prog ids = Start(prog, "ids\ncamera.fps=25");
+            try
+            {
+                Assert.NotNull(Prog.Freischalten);
+                Assert.Equal(5000, ids.C<TrackBar>("trbExposure").Maximum);
+            }
+            finally { ids.Dispose(); }
+
             Prog p = Start(prog, "basler").HinterDerPruefung();
             try
             {
@@ -382,21 +400,40 @@ namespace Tests
         public void Speicher_AufnahmeSpeichern_InSlotGelistet(string prog)
         {
             // "Memory/Available Bytes" reads 0 under Mono: a limit below it lets memory recording run as with free memory
-            Prog p = Start(prog, "basler\ncamera.fps=25", x => x.Setze("PufferLimit", "-1")).HinterDerPruefung();
+            Prog p = Start(prog, "basler\ncamera.fps=25\ncamera.width=1920\ncamera.height=1200", x => x.Setze("PufferLimit", "-1")).HinterDerPruefung();
             try
             {
                 p.C<TextBox>("txtAufnName").Text = "Probe";
-                p.Aufnehmen(false, 1);
+                p.Aufnehmen(false, 2);
                 int n = ((int[])G(p.F, "iPufferBildzuordnung")).Skip(1).TakeWhile(i => i != 0).Count();
                 Assert.True(n >= 1);
                 Assert.True(p.C<Button>("btnSpeichern").Enabled);
-                p.C<Button>("btnSpeichern").PerformClick();
-                Warten(() => p.Meldung == p.Msg(10) && !(bool)G(p.F, "bFlagSpeichernExport"), 30000, "saving", p);
+                // the saving thread hands its changes of the window to the UI thread (checked here): they are shown once it has ended
+                Control.CheckForIllegalCrossThreadCalls = true;
+                try
+                {
+                    p.C<Button>("btnSpeichern").PerformClick();
+                    Warten(() => !((Thread)G(p.F, "thSpeichern")).IsAlive, 30000, "saving", p);
+                }
+                finally { Control.CheckForIllegalCrossThreadCalls = false; }
+                Assert.Equal(p.Msg(10), p.Meldung);
+                Assert.False((bool)G(p.F, "bFlagSpeichernExport"));
                 string pcr = Assert.Single(p.Aufnahmen());
                 Assert.Equal(n, p.Bilder(pcr));
                 var cob = p.C<ComboBox>("cobSelAufnahmeMainNOL");
                 Assert.Equal(2, cob.Items.Count);
                 Assert.Matches(@"^\S+ \S+ Probe: " + n + " Bilder$", (string)cob.Items[1]);
+
+                // saved again and cancelled while saving: its own file goes (message 9), the recording stays in memory
+                Thread.Sleep(1000);
+                p.C<Button>("btnSpeichern").PerformClick();
+                var speichern = (Thread)G(p.F, "thSpeichern");
+                while (p.Aufnahmen().Length < 2 && speichern.IsAlive) Thread.Sleep(1);
+                p.C<Button>("btnSpeichern").PerformClick();
+                Warten(() => !((Thread)G(p.F, "thSpeichern")).IsAlive, 30000, "cancelled", p);
+                Assert.Equal(p.Msg(9), p.Meldung);
+                Assert.Equal(pcr, Assert.Single(p.Aufnahmen()));
+                Assert.Equal(n, ((int[])G(p.F, "iPufferBildzuordnung")).Skip(1).TakeWhile(i => i != 0).Count());
             }
             finally { p.Dispose(); }
         }
@@ -445,7 +482,8 @@ namespace Tests
                 string avi = Path.Combine(p.Temp, "video.avi");
                 Prog.DialogBestaetigen((CommonDialog)G(p.F, "saveFileDialogVideo"), avi);
                 p.C<Button>("btnVidExport").PerformClick();
-                Warten(() => p.Meldung == p.Msg(10) && !(bool)G(p.F, "bFlagSpeichernExport"), 30000, "export", p);
+                Warten(() => !((Thread)G(p.F, "thSpeichern")).IsAlive, 30000, "export", p);
+                Assert.Equal(p.Msg(10), p.Meldung);
                 Assert.True(File.Exists(avi));
                 using (var r = new BinaryReader(File.OpenRead(avi)))
                     Assert.Equal("RIFF", new string(r.ReadChars(4)));
@@ -470,7 +508,13 @@ namespace Tests
                 play.Checked = true;
                 Warten(() => trb.Value >= 4, 10000, "playing");
                 play.Checked = false;
-                p.C<Button>("btnNachherLoeschenNOL").PerformClick();
+                p.C<Button>("btnNachherLoeschenNOL").PerformClick(); // returns once playback has ended
+                Control.CheckForIllegalCrossThreadCalls = true;
+                try
+                {
+                    Application.DoEvents(); // the cut runs on the UI thread after the click
+                }
+                finally { Control.CheckForIllegalCrossThreadCalls = false; }
                 var cob = p.C<ComboBox>("cobSelAufnahmeMainNOL");
                 Warten(() => !(bool)G(p.F, "bFlagLoeschen") && cob.Items.Count == 2 && !((string)cob.Items[1]).EndsWith(": " + vorher + " Bilder"), 10000, "cut");
                 Assert.True(p.Bilder(pcr) < vorher);
@@ -501,6 +545,17 @@ namespace Tests
                 string pcr = Assert.Single(p.Aufnahmen());
                 Assert.Equal(3, p.Bilder(pcr));
                 Assert.Contains("01.02.2020 10:11:12 Alt: 3 Bilder", p.C<ComboBox>("cobSelAufnahmeMainNOL").Items.Cast<string>());
+
+                // an image missing in the folder: message 49, the record file is closed and the window leaves the export state
+                File.Delete(Path.Combine(ordner, "IMG_2.bmp"));
+                Thread.Sleep(1000);
+                Application.DoEvents(); // the first dialog's timer ends
+                Prog.DialogBestaetigen((CommonDialog)G(p.F, "FolderBrowse"), ordner);
+                p.C<Button>("btnMigrieren").PerformClick();
+                Assert.Equal(p.Msg(49), p.Meldung);
+                Assert.False((bool)G(p.F, "bFlagSpeichernExport"));
+                Assert.True(p.C<Button>("btnMigrieren").Enabled);
+                Assert.Equal(2, p.Aufnahmen().Length);
             }
             finally { p.Dispose(); }
         }
@@ -519,6 +574,10 @@ namespace Tests
                 var basis = p.C<TextBox>("txtProtokollBasisDatenNOL");
                 btn.PerformClick();
                 Assert.Equal(p.Msg(86), p.Meldung);
+
+                cob.Text = "Linie/2";
+                btn.PerformClick();
+                Assert.Equal(p.Msg(28), p.Meldung);
 
                 cob.Text = "Linie2";
                 basis.Text = "851";

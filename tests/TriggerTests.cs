@@ -216,7 +216,7 @@ namespace Tests
                 Thread.Sleep(800);
                 a.Setze("ads.MAIN.bStop", "True");
                 Warten(() => a.Gemeldet(17), 5000, "stop trigger", a);
-                Warten(() => a.Gemeldet(10) && Directory.GetFiles(a.Slots, "*.pcr").Length == 1, 20000, "saved at once", a);
+                Warten(() => a.Gemeldet(10) && Directory.GetFiles(a.Slots, "*.pcr").Length == 1 && !((Thread)G(a.F, "thSpeichern")).IsAlive, 20000, "saved at once", a);
                 Warten(() => a.Meldungen().Count(l => l.Contains(a.Msg(14))) == 2, 15000, "armed again", a);
                 Assert.True(a.Automatik.Checked);
                 Assert.Equal(2, (int)G(a.F, "iTriggerAufnahmezaehler"));
@@ -309,8 +309,15 @@ namespace Tests
                 a.Waehle("BR", modus);
                 a.Automatik.Checked = true;
                 Warten(() => a.Wert("pvi.127.0.0.1.Presse.bReady") == "True", 3000, "ready", a);
-                a.Setze(Signal["BR"][modus == 1 ? 0 : 2], null);
-                Warten(() => a.Gemeldet(meldung, true), 5000, "read error", a);
+                // waiting for the start signal only the trigger thread runs: it hands its changes of the window to the UI thread (checked)
+                Control.CheckForIllegalCrossThreadCalls = modus == 1;
+                try
+                {
+                    a.Setze(Signal["BR"][modus == 1 ? 0 : 2], null);
+                    Warten(() => a.Gemeldet(meldung, true), 5000, "read error", a);
+                    Warten(() => !((Thread)G(a.F, "thRead")).IsAlive, 5000, "trigger thread ends: automatic mode off on the UI thread", a);
+                }
+                finally { Control.CheckForIllegalCrossThreadCalls = false; }
                 Warten(() => !a.Automatik.Checked && (a.Aufnahme == null || !a.Aufnahme.IsAlive), 10000, "automatic mode ends", a);
                 Assert.NotEqual(Color.Green, a.C<ToolStripStatusLabel>("statBarKomm").BackColor);
             }

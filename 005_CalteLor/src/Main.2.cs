@@ -37,7 +37,8 @@ namespace CalteLor
 
                 if (img.Width != iImgWidthSetRec || img.Height != iImgHeightSetRec || bFlagImgChange) SetRec(img.Width, img.Height);
 
-                buffGraph = buffContext.Allocate(this.CreateGraphics(), rectImgAnzeige);
+                Graphics gFenster = this.CreateGraphics();
+                buffGraph = buffContext.Allocate(gFenster, rectImgAnzeige);
                 buffGraph.Graphics.DrawImage(img, rectImgAnzeige);
                 sSignals = ByteArrayToString(SignalDataBuffer);
                 sSignals = sSignals.TrimEnd(';');
@@ -46,6 +47,7 @@ namespace CalteLor
 
                 buffGraph.Render();
                 buffGraph.Dispose();
+                gFenster.Dispose();
 
                 img.Dispose();
             }
@@ -71,7 +73,10 @@ namespace CalteLor
                 img = new Bitmap(ms);
 
                 cloneRect = new Rectangle(0, 0, img.Width, img.Height);
-                cloneBitmap = new Bitmap(img).Clone(cloneRect, System.Drawing.Imaging.PixelFormat.Format32bppRgb);
+                Bitmap imgKopie = new Bitmap(img);
+                cloneBitmap = imgKopie.Clone(cloneRect, System.Drawing.Imaging.PixelFormat.Format32bppRgb);
+                imgKopie.Dispose();
+                img.Dispose();
                 sSignals = ByteArrayToString(SignalDataBuffer);
                 sSignals = sSignals.TrimEnd(';');
 
@@ -165,6 +170,7 @@ namespace CalteLor
                 Bitmap bmp = new Bitmap(ms);
                 MemoryStream tempStream = new MemoryStream();
                 bmp.Save(tempStream, System.Drawing.Imaging.ImageFormat.Bmp);
+                bmp.Dispose();
 
                 ImageLength = (int)tempStream.Length + iLengthImageTimestampBuffer + iLengthSignalsBuffer;
 
@@ -263,6 +269,7 @@ namespace CalteLor
             catch (Exception Ex)
             {
                 StatusMessageShow(GetMessageString(27), true, true);
+                if (rdbPathSlotsStandard.Checked) return; //schon der Standardpfad: kein neuer Versuch
                 bFlagBlockEvent = false;
                 rdbPathSlotsStandard.Checked = true;
                 GetAufnahmenInfo(0);
@@ -475,7 +482,7 @@ namespace CalteLor
 
                 return true;
             }
-            catch (Exception ex) { StatusMessageShow(28, true, true); writeToLog("Failed to load/save Userdata!" + ex.ToString()); return false; }
+            catch (Exception ex) { bFlagBlockEvent = false; StatusMessageShow(28, true, true); writeToLog("Failed to load/save Userdata!" + ex.ToString()); return false; }
         }
 
         private void UserDataElementErzeugen(string sElementname, string sDefault, bool bchild)
@@ -489,17 +496,17 @@ namespace CalteLor
         private bool MachineConfigReadWrite(bool bRead, bool bWrite, bool bNew)
         {
             string sDateiname = cobMachineKonfigSel.Text;
-            if (bNew)
-            {
-                XmlTextWriter file = new XmlTextWriter(pathLocalApplicationData + "\\ProtokollConfig\\" + sDateiname + ".xml", System.Text.Encoding.UTF8);
-                file.WriteStartDocument();
-                file.WriteStartElement("body");
-                file.Close();
-            }
-
             string sElementname = "";
             try
             {
+                if (bNew)
+                {
+                    XmlTextWriter file = new XmlTextWriter(pathLocalApplicationData + "\\ProtokollConfig\\" + sDateiname + ".xml", System.Text.Encoding.UTF8);
+                    file.WriteStartDocument();
+                    file.WriteStartElement("body");
+                    file.Close();
+                }
+
                 xmldocMachineConfig.XmlResolver = null;
                 xmldocMachineConfig.Load(pathLocalApplicationData + "\\ProtokollConfig\\" + sDateiname + ".xml");
                 rootMachine = xmldocMachineConfig.DocumentElement;
@@ -598,7 +605,7 @@ namespace CalteLor
                 }
                 else
                 {
-                    MachineConfigReadWrite(false, false, true);
+                    if (MachineConfigReadWrite(false, false, true) == false) return;
                     cobMachineConfigFill();
                     bFlagBlockEvent = true;
 

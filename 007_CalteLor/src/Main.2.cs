@@ -164,22 +164,27 @@ namespace CalteLor
         private void SpeichernExport(bool bSpeichern, bool bExportVid)
         {
             bFlagSpeichernExport = true;
-            SetAnsicht();
-            if (bSpeichern == true)
+            //die Steuerelemente gehören dem UI-Thread: Änderungen dieses Threads werden dorthin übergeben
+            this.BeginInvoke(new MethodInvoker(() =>
             {
-                btnSpeichern.Enabled = true;
-                btnVidExport.Enabled = false;
-            }
-            else if (bExportVid == true)
-            {
-                btnSpeichern.Enabled = false;
-                btnVidExport.Enabled = true;
-            }
+                SetAnsicht();
+                if (bSpeichern == true)
+                {
+                    btnSpeichern.Enabled = true;
+                    btnVidExport.Enabled = false;
+                }
+                else if (bExportVid == true)
+                {
+                    btnSpeichern.Enabled = false;
+                    btnVidExport.Enabled = true;
+                }
+            }));
             VideoFileWriter VidWrite = new VideoFileWriter();
             int iVidBitrate, iVidHeight, iVidWidth, iVidRate;
             int iVidBitrateDefault = 25;
             int iVidBitrateFactor;
             FileStream fs = null;
+            FileStream fileStream = null;
             long lLenPCR = 0;
 
             if (cobBildRateVidExp.SelectedIndex != 0)
@@ -251,15 +256,18 @@ namespace CalteLor
                     iPuffLaenge = Convert.ToInt32(fs.Length / (lLenPCR + 100));
                 }
                 bFlagSpeichernExportAbbrechen = false;
-                progBar.Value = 1;
-                progBar.Maximum = iPuffLaenge;
+                int iProgMaximum = iPuffLaenge;
+                this.BeginInvoke(new MethodInvoker(() =>
+                {
+                    progBar.Value = 1;
+                    progBar.Maximum = iProgMaximum;
+                }));
                 Graphics fwimg = this.CreateGraphics();
                 MemoryStream ms = new MemoryStream();
-                FileStream fileStream = null;
                 if (bSpeichern == true)
                 {
                     string datum, sUhrzeit;
-                    datum = DateTime.Now.ToString("dd.MM.yyyy hh:mm:ss");
+                    datum = DateTime.Now.ToString("dd.MM.yyyy HH:mm:ss");
                     byte[] bDatum = StringToByteArray(datum);
                     byte[] nameArr = new byte[iLengthRecName];
                     if (txtAufnName.Text.Length <= 80)
@@ -276,7 +284,7 @@ namespace CalteLor
                                 nameArr[i] = nameArrTemp[i];
                         }
                     }
-                    sUhrzeit = DateTime.Now.ToString("yyyy-MM-dd__hh_mm_ss");
+                    sUhrzeit = DateTime.Now.ToString("yyyy-MM-dd__HH_mm_ss");
                     fileStream = new FileStream(dirEB[0] + "\\Rec" + sUhrzeit + ".pcr", FileMode.Create);
                     fileStream.Write(bDatum, 0, bDatum.Length);
                     fileStream.Seek(0, SeekOrigin.End);
@@ -288,7 +296,9 @@ namespace CalteLor
                 {
                     if (bExportVid && bFlagLoadFromFileArray[0])
                     {
-                        VidWrite.WriteVideoFrame(getBitmapFromStream(fs, lLenPCR, i));
+                        Bitmap bmpFrame = getBitmapFromStream(fs, lLenPCR, i);
+                        VidWrite.WriteVideoFrame(bmpFrame);
+                        bmpFrame.Dispose();
                     }
                     else
                     {
@@ -316,7 +326,9 @@ namespace CalteLor
                             //Video exportieren
                             if (bExportVid == true)
                             {
-                                Bitmap img = new Bitmap(ImgPuffer[iPufferBildzuordnung[i]]).Clone(aoi, System.Drawing.Imaging.PixelFormat.Format32bppRgb);
+                                Bitmap imgKopie = new Bitmap(ImgPuffer[iPufferBildzuordnung[i]]);
+                                Bitmap img = imgKopie.Clone(aoi, System.Drawing.Imaging.PixelFormat.Format32bppRgb);
+                                imgKopie.Dispose();
 
                                 using (fwimg = Graphics.FromImage(img))
                                 {
@@ -324,11 +336,12 @@ namespace CalteLor
                                     fwimg.Dispose();
                                 }
                                 VidWrite.WriteVideoFrame(img);
+                                img.Dispose();
                                 img = null;
                             }
                         }
                     }
-                    progBar.Value = i;
+                    this.BeginInvoke(new Action<int>(iWert => progBar.Value = iWert), i);
                     if (bFlagSpeichernExportAbbrechen)
                     {
                         break;
@@ -350,7 +363,7 @@ namespace CalteLor
                 }
                 else if (bSpeichern && bFlagSpeichernExportAbbrechen)
                 {
-                    Loeschen(true);
+                    File.Delete(fileStream.Name);
                     StatusMessageShow(9, false, true);
                 }
                 else
@@ -363,21 +376,29 @@ namespace CalteLor
             {
                 UserInfo(false, 0, true);
                 StatusMessageShow(11, true, true);
+                if (fileStream != null)
+                    fileStream.Close();
+                if (fs != null)
+                    fs.Close();
+                VidWrite.Close();
             }
-            progBar.Value = 1;
-            ChangeControlText(btnSpeichern, 0);
-            ChangeControlText(btnVidExport, 0);
-
-            if (bSpeichern == true)
+            this.BeginInvoke(new MethodInvoker(() =>
             {
-                GetAufnahmenInfo(0);
-                LadenAns(0);
-            }
-            if (bFlagAutomatik)
-                ThreadKommStart();
-            bFlagSpeichernExport = false;
-            SetAnsicht();
-            pcbIndSpeichern.Visible = false;
+                progBar.Value = 1;
+                ChangeControlText(btnSpeichern, 0);
+                ChangeControlText(btnVidExport, 0);
+
+                if (bSpeichern == true)
+                {
+                    GetAufnahmenInfo(0);
+                    LadenAns(0);
+                }
+                if (bFlagAutomatik)
+                    ThreadKommStart();
+                bFlagSpeichernExport = false;
+                SetAnsicht();
+                pcbIndSpeichern.Visible = false;
+            }));
 
             evClosing.Set();
             thSpeichern.Abort();
@@ -660,6 +681,7 @@ namespace CalteLor
         }
         private void LoeschenStream(long iStart, long iEnde)
         {
+            FileStream fsNew = null;
             int iNr = cobSelAufnahmeMainNOL.SelectedIndex;
             UserInfo(true, 54, false);
             bFlagLoeschen = true;
@@ -669,7 +691,6 @@ namespace CalteLor
                 this.Refresh();
                 string sSourceFile, sDestinationFile;
                 long lSeekStartImage, lImageEnde;
-                FileStream fsNew;
                 byte[] barrImageTemp;
                 byte[] barrHeader;
                 sSourceFile = fsImageShow[0].Name;
@@ -705,6 +726,8 @@ namespace CalteLor
             catch (Exception)
             {
                 StatusMessageShow(13, false, true);
+                if (fsNew != null)
+                    fsNew.Close();
             }
             finally
             {
@@ -720,7 +743,8 @@ namespace CalteLor
         {
             if (!SetAnsichtSchneiden())
                 return;
-            ThreadPool.QueueUserWorkItem(new WaitCallback(VorherLoeschen));
+            //das Schneiden liest und ändert Steuerelemente: es läuft auf dem UI-Thread, nach diesem Klick
+            this.BeginInvoke(new WaitCallback(VorherLoeschen), new object[] { null });
         }
         private void VorherLoeschen(object State)
         {
@@ -733,7 +757,7 @@ namespace CalteLor
         {
             if (!SetAnsichtSchneiden())
                 return;
-            ThreadPool.QueueUserWorkItem(new WaitCallback(NachherLoeschen));
+            this.BeginInvoke(new WaitCallback(NachherLoeschen), new object[] { null });
         }
         private void NachherLoeschen(object State)
         {
@@ -859,11 +883,11 @@ namespace CalteLor
                             fs.Seek(100, SeekOrigin.Begin);
                             byte[] by = new byte[5000000];
                             int iLaenge = fs.Read(by, 0, by.Length);
+                            fs.Close();
+                            fs.Dispose();
                             MemoryStream ms = new MemoryStream(by);
                             bmp = new Bitmap(ms);
                             bShowStream[iNummer] = true;
-                            fs.Close();
-                            fs.Dispose();
                             ms.Close();
                             ms.Dispose();
                         }
@@ -930,13 +954,15 @@ namespace CalteLor
                 if (imgAnzeige.Width != iImgWidthSetRec || imgAnzeige.Height != iImgHeightSetRec || bFlagImgChange)
                     SetRec(imgAnzeige.Width, imgAnzeige.Height);
 
-                buffGraph = buffContext.Allocate(this.CreateGraphics(), rectImgAnzeige);
+                Graphics gFenster = this.CreateGraphics();
+                buffGraph = buffContext.Allocate(gFenster, rectImgAnzeige);
                 buffGraph.Graphics.DrawImage(imgAnzeige, rectImgAnzeige);
 
                 if (sBeschriftung != "")
                     buffGraph.Graphics.DrawString(sBeschriftung, MainFont, Brushes.Red, new Point(rectImgAnzeige.X + 10, rectImgAnzeige.Y + 10));
                 buffGraph.Render();
                 buffGraph.Dispose();
+                gFenster.Dispose();
                 imgAnzeige.Dispose();
             }
             catch

@@ -109,7 +109,7 @@ namespace CalteLor
 			}
 			catch (Exception ex)
 			{
-				sStartTime = DateTime.Now.ToString("dd.MM.yyyy hh:mm:ss");
+				sStartTime = DateTime.Now.ToString("dd.MM.yyyy HH:mm:ss");
 				sRecName = "";
 			}
 
@@ -135,7 +135,7 @@ namespace CalteLor
 
 			UserInfo(true, 53, false);
 
-			string sCurrTime = System.DateTime.Now.ToString("yyyy-MM-dd__hh_mm_ss");
+			string sCurrTime = System.DateTime.Now.ToString("yyyy-MM-dd__HH_mm_ss");
 			msRec = new FileStream(dirEB[0].ToString() + "\\Rec" + sCurrTime + ".pcr", FileMode.Create);
 			msRec.Write(bStartTime, 0, bStartTime.Length);
 			msRec.Seek(0, SeekOrigin.End);
@@ -164,7 +164,7 @@ namespace CalteLor
 				catch
 				{
 					StatusMessageShow(49, true, false);
-					return;
+					break;
 				}
 			}
 
@@ -271,7 +271,10 @@ namespace CalteLor
                 }
 
                 if (bFlagSpeichernExport)
+				{
 					btnKommStart.Checked = false;
+					return;
+				}
 
 				this.Refresh();
 				panADS.Enabled = panAutomatikControls.Enabled = false;
@@ -415,7 +418,7 @@ namespace CalteLor
 			WriteReady(false);
 
 			if (bTriggerError)
-				btnKommStart.Checked = false;
+				this.BeginInvoke(new MethodInvoker(() => btnKommStart.Checked = false)); // der Handler ändert Steuerelemente: UI-Thread
 
 			swDelay.Reset();
 			bTriggerStop = false;
@@ -691,6 +694,7 @@ namespace CalteLor
 			string sSignalValueTemp = "";
 			try
 			{
+				e.DataStream.Position = e.Offset;
 				if (cobProtSignalType[iSignalIndex].Text == "B")
 					sProtSignale[iSignalIndex] = ADSBinReader.ReadBoolean().ToString();
 				if (cobProtSignalType[iSignalIndex].Text == "D")
@@ -700,7 +704,7 @@ namespace CalteLor
 			}
 			catch
 			{
-				sSignalValueTemp = sProtBasisSignale[iSignalIndex] = "Error!";
+				sSignalValueTemp = sProtSignale[iSignalIndex] = "Error!";
 			}
 		}
 		

@@ -62,8 +62,12 @@ namespace CalteLor
         /// </summary>
         private void StatusMessageShow(string sText, bool bFehler, bool bLog = true)
         {
-            //Aufnahme-, Trigger- und Wiedergabe-Threads melden gleichzeitig: die Statusleiste ist nicht threadsicher
-            lock (statusBarMain)
+            //Aufnahme-, Trigger- und Wiedergabe-Threads melden auch: die Statusleiste gehört dem UI-Thread, sie wird dorthin übergeben
+            if (statusBarMain.InvokeRequired)
+            {
+                if (statusBarMain.IsHandleCreated) statusBarMain.BeginInvoke(new Action(() => StatusMessageShow(sText, bFehler, false)));
+            }
+            else
             {
                 statBarMessage.Text = sText;
                 statBarMessage.ForeColor = bFehler ? Color.Red : SystemColors.ControlText;

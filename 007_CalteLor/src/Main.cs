@@ -488,6 +488,11 @@ namespace CalteLor
             catch (Exception exc)
             {
                 StatusMessageShow(GetMessageString(36) + exc.ToString(), true);
+                if (fsDirek != null)
+                    fsDirek.Close();
+                pcbIndAufnahme.Visible = false;
+                statBarAufnahme.BackColor = backGroundColor;
+                SetAnsicht();
                 return;
             }
 
@@ -646,10 +651,13 @@ namespace CalteLor
                         img.Save(msAufnahme, ImageFormat.Bmp);
 
                         msAufnahme.Write(bSchrift, 0, bSchrift.Length);
+                        img.Dispose();
 
                         fsDirek.Seek(0, SeekOrigin.End);
                         msAufnahme.WriteTo(fsDirek);
 
+                        if (ImgPuffer[iPufferZaehlerDirektspeichern] != null)
+                            ImgPuffer[iPufferZaehlerDirektspeichern].Dispose();
                         ImgPuffer[iPufferZaehlerDirektspeichern] = (System.Drawing.Bitmap)safeImage.Clone();
                         iPufferZaehlerDirektspeichern++;
 

@@ -544,8 +544,8 @@ namespace CalteLor
                     double dMaxExp;
                     double iDefaultExp;                    
                     CamuEye.Timing.Exposure.GetRange(out dMinExp, out dMaxExp, out iDefaultExp);
-                    iCamMinExp = Convert.ToInt16(dMinExp*1000);
-                    iCamMaxExp = Convert.ToInt16(dMaxExp*1000);
+                    iCamMinExp = Convert.ToInt32(dMinExp*1000);
+                    iCamMaxExp = Convert.ToInt32(dMaxExp*1000);
                     maxgain = iLengthHeader;
                     uEye.Types.Range<double> FpsRange;
                     CamuEye.Timing.Framerate.GetFrameRateRange(out FpsRange);                    
@@ -635,6 +635,7 @@ namespace CalteLor
                     cobFPSNOL.SelectedIndex = iCamFPS;
                 else cobFPSNOL.SelectedIndex = 0;
 
+                cobDownsampleNOL.Items.Clear();
                 for (int i = 0; i < iSamplingNum; i++)
                 {
                     cobDownsampleNOL.Items.Add("1/" + (i+1).ToString());
@@ -811,10 +812,20 @@ namespace CalteLor
                     safeImage.Palette = palette;
                 }
                 bmpData = safeImage.LockBits(rectImgGet, System.Drawing.Imaging.ImageLockMode.WriteOnly, safeImage.PixelFormat);
-                System.Runtime.InteropServices.Marshal.Copy(bImg, 0, bmpData.Scan0, Math.Min(bImg.Length, bmpData.Stride * safeImage.Height));
-                safeImage.UnlockBits(bmpData);
+                try
+                {
+                    System.Runtime.InteropServices.Marshal.Copy(bImg, 0, bmpData.Scan0, Math.Min(bImg.Length, bmpData.Stride * safeImage.Height));
+                }
+                finally
+                {
+                    safeImage.UnlockBits(bmpData);
+                }
             }
-            catch { }
+            catch
+            {
+                bFlagImAvailable = true;
+                return;
+            }
 
             evImageAvailable.Set();
         }
@@ -829,28 +840,44 @@ namespace CalteLor
          
             using (grabResult)
             {
+                // An incomplete grab is skipped: the next frame is taken.
+                if (!grabResult.GrabSucceeded)
+                {
+                    bFlagImAvailable = true;
+                    return;
+                }
 
                 // Lock the bits of the bitmap.
                 bmpData = safeImage.LockBits(rectImgGet,
                     System.Drawing.Imaging.ImageLockMode.WriteOnly, safeImage.PixelFormat);
 
-                if (converter.OutputPixelFormat == PixelType.Mono8)
+                try
                 {
-                    palette = safeImage.Palette;
-                    for (int i = 0; i < 256; i++)
-                        palette.Entries[i] = Color.FromArgb(i, i, i);
+                    if (converter.OutputPixelFormat == PixelType.Mono8)
+                    {
+                        palette = safeImage.Palette;
+                        for (int i = 0; i < 256; i++)
+                            palette.Entries[i] = Color.FromArgb(i, i, i);
 
-                    safeImage.Palette = palette;
-                }  
+                        safeImage.Palette = palette;
+                    }  
            
-                // Get the address of the first line.
-                ptrBmp = bmpData.Scan0;
+                    // Get the address of the first line.
+                    ptrBmp = bmpData.Scan0;
 
-                // Convert the image into the bitmap buffer.
-                converter.Convert(ptrBmp, bmpData.Stride * safeImage.Height, grabResult);
-
-                // Unlock the bits.
-                safeImage.UnlockBits(bmpData);
+                    // Convert the image into the bitmap buffer.
+                    converter.Convert(ptrBmp, bmpData.Stride * safeImage.Height, grabResult);
+                }
+                catch
+                {
+                    bFlagImAvailable = true;
+                    return;
+                }
+                finally
+                {
+                    // Unlock the bits.
+                    safeImage.UnlockBits(bmpData);
+                }
             }
 
             evImageAvailable.Set();

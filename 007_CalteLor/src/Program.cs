@@ -39,7 +39,8 @@ namespace CalteLor
                 if (bmp.Width != iImgWidthSetRec || bmp.Height != iImgHeightSetRec || bFlagImgChange) SetRec(bmp.Width, bmp.Height);
 
                 //Draw image
-                buffGraph = buffContext.Allocate(this.CreateGraphics(), rectImgAnzeige);
+                Graphics gFenster = this.CreateGraphics();
+                buffGraph = buffContext.Allocate(gFenster, rectImgAnzeige);
                 buffGraph.Graphics.DrawImage(bmp, rectImgAnzeige);
 
 
@@ -54,6 +55,7 @@ namespace CalteLor
                 }
                 buffGraph.Render();
                 buffGraph.Dispose();
+                gFenster.Dispose();
                 bmp.Dispose();
             }
             catch (Exception ex)
@@ -94,7 +96,10 @@ namespace CalteLor
                 bmp = new System.Drawing.Bitmap(ms);
 
                 R = new Rectangle(0, 0, bmp.Width, bmp.Height);
-                bmp2 = new System.Drawing.Bitmap(bmp).Clone(R, System.Drawing.Imaging.PixelFormat.Format32bppRgb);
+                System.Drawing.Bitmap bmpKopie = new System.Drawing.Bitmap(bmp);
+                bmp2 = bmpKopie.Clone(R, System.Drawing.Imaging.PixelFormat.Format32bppRgb);
+                bmpKopie.Dispose();
+                bmp.Dispose();
 
                 TextImage = ByteArrayToString(InfoArray);
 
@@ -206,6 +211,7 @@ namespace CalteLor
                 System.Drawing.Bitmap bmp = new System.Drawing.Bitmap(ms);
                 MemoryStream ms2 = new MemoryStream();
                 bmp.Save(ms2, System.Drawing.Imaging.ImageFormat.Bmp);
+                bmp.Dispose();
                 ilen = ms2.Length + iLengthImageTimestampBuffer + iLengthSignalsBuffer;
 
                 return (ilen);
@@ -309,6 +315,7 @@ namespace CalteLor
             {
                
                 StatusMessageShow(GetMessageString((int)FormMsg.msg_recpatherr), true, true);
+                if (rdbPathSlotsStandard.Checked) return; //schon der Standardpfad: kein neuer Versuch
                 bFlagBlockEvent = false;
                 rdbPathSlotsStandard.Checked = true;
                 GetAufnahmenInfo(0);
@@ -581,6 +588,7 @@ namespace CalteLor
             }
             catch
             {
+                bFlagBlockEvent = false;
                 StatusMessageShow((int)FormMsg.msg_usediterror, true, true);
                 writeToLog("Failed to load Userdata!");
                 return (false);
@@ -607,18 +615,18 @@ namespace CalteLor
 
             string sTag;
 
-            //write a new config
-            if (bNew)
-            {
-                System.Xml.XmlTextWriter tw = new System.Xml.XmlTextWriter(sFilepathXml, System.Text.Encoding.UTF8);
-                tw.WriteStartDocument();
-                tw.WriteStartElement("body");
-                tw.Close();
-            }
-            //write or read the actiuall config
             sTag = "";
             try
             {
+                //write a new config
+                if (bNew)
+                {
+                    System.Xml.XmlTextWriter tw = new System.Xml.XmlTextWriter(sFilepathXml, System.Text.Encoding.UTF8);
+                    tw.WriteStartDocument();
+                    tw.WriteStartElement("body");
+                    tw.Close();
+                }
+                //write or read the actiuall config
                 xmldocMachineConfig.Load(sFilepathXml);
                 rootMachine = xmldocMachineConfig.DocumentElement;
 
@@ -737,7 +745,7 @@ namespace CalteLor
                 }
                 else
                 {
-                    MachineConfigReadWrite(false, false, true);
+                    if (MachineConfigReadWrite(false, false, true) == false) return;
                     cobMachineConfigFill();
                     bFlagBlockEvent = true;
                     bFlagBlockEvent = false;

@@ -118,6 +118,7 @@ namespace Basler.Pylon
 
     public interface IGrabResult : IImage, IDisposable
     {
+        bool GrabSucceeded { get; }
     }
 
     /// <summary>A grabbed frame: its size, format and number; the converter renders its pixels.</summary>
@@ -133,6 +134,7 @@ namespace Basler.Pylon
         public PixelType PixelTypeValue { get; private set; }
         public long Frame { get; private set; }
         public double Brightness { get; private set; }
+        public bool GrabSucceeded { get { return true; } } // the stand-in delivers every frame whole
 
         public void Dispose() { }
     }

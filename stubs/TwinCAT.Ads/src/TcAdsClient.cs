@@ -8,7 +8,8 @@
 // throw AdsErrorException as the real client does. A poll thread reads the file every cycle (at least 10 ms) and raises
 // AdsNotificationEx / AdsNotification for each notification once at start and then when its value changes (OnChange);
 // AddDeviceNotification writes the value's bytes (length 1: BOOL/BYTE, 2: INT, 4: DINT or REAL, 8: LREAL, little endian)
-// into the AdsStream at its offset and leaves the stream positioned there. WriteAny writes the value back to the file.
+// into the AdsStream at its offset (the stream is left behind the bytes written; the handler seeks to e.Offset).
+// WriteAny writes the value back to the file.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -181,7 +182,6 @@ namespace TwinCAT.Ads
 						n.Last = value;
 						n.Stream.Position = n.Offset;
 						n.Stream.Write(data, 0, data.Length);
-						n.Stream.Position = n.Offset;
 						AdsNotification(this, new AdsNotificationEventArgs { NotificationHandle = entry.Key, DataStream = n.Stream, Offset = n.Offset, Length = n.Length, UserData = n.UserData });
 					}
 				}
