@@ -380,7 +380,8 @@ namespace CalteLor
                     fileStream.Close();
                 if (fs != null)
                     fs.Close();
-                VidWrite.Close();
+                try { VidWrite.Close(); } // gibt die Videodatei frei; ein Fehler dabei ist schon gemeldet
+                catch { }
             }
             this.BeginInvoke(new MethodInvoker(() =>
             {
