@@ -1,6 +1,6 @@
 // Stand-in for the maker's PLC communication services (VALVINOR.AN.PviServices: the PVI manager) and for
 // the B&R PLCs behind them (devices). Neither the manager nor a PLC can be had here, so this small replacement
-// implements only the members that 001_VALVINORANDiagnostics and the CalteLor B&R trigger call, written from
+// implements only the members that VALVINOR.AN.Diagnostics and the CalteLor B&R trigger call, written from
 // those callers. Events are raised from one worker thread (the manager's callback thread), in order, as a
 // real service raises them; nothing goes over the network.
 //

@@ -1,5 +1,5 @@
 // Stand-in for the Snap7 library and the Siemens S7 PLC behind it (a device that is not attached here),
-// so that CalteLor's automatic mode (007_CalteLor/src/Main.3.cs) can run its S7 trigger on this machine.
+// so that CalteLor's automatic mode (CalteLor/XLiteProCap/src/Main.Automatik.cs) can run its S7 trigger on this machine.
 // Only the members CalteLor calls. The PLC is the device-state file (STUB_DEVICE_FILE, see ../DeviceFile.cs):
 //   s7.ip=127.0.0.1                         the address of the one reachable PLC (ConnectTo must name it)
 //   s7.rack=0, s7.slot=1                    optional: ConnectTo must name these too

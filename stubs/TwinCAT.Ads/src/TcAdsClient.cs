@@ -1,5 +1,5 @@
 // Stand-in for Beckhoff's TwinCAT.Ads library and the TwinCAT PLC behind it (a device that is not attached here),
-// so that CalteLor's automatic mode (007_CalteLor/src/Main.3.cs) can run its ADS trigger on this machine.
+// so that CalteLor's automatic mode (CalteLor/XLiteProCap/src/Main.Automatik.cs) can run its ADS trigger on this machine.
 // Only the members CalteLor calls. The PLC is the device-state file (STUB_DEVICE_FILE, see ../DeviceFile.cs):
 //   ads.port=851                  the ADS port of the one reachable PLC (no such key: no router, IsConnected is false)
 //   ads.netid=5.1.2.3.1.1         optional: the PLC's AMS net id (Connect(netId, port) must match it)

@@ -10,7 +10,7 @@ namespace CalteLor
     {
         private static readonly object oLogLock = new object();
 #if PELMEVEX
-        private const string sLogFilePath = "LogFile.txt";   //in 007 steht sie in X.Lite_ProCap.cs
+        private const string sLogFilePath = "LogFile.txt";   //in X.Lite ProCap steht sie in Main.cs
 #endif
 
         #region Log
