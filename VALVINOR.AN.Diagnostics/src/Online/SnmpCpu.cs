@@ -18,7 +18,7 @@ namespace VALVINOR.AN.Diagnostics.Online
         #endregion
         #region IpAdressOrlName
         private const string _HostName = "hostName";
-        private const string _IpAdress = "ipAddress";
+        private const string _IpAddress = "ipAddress";
         private const string _Inanodenumber = "inaNodeNumber";
         private bool checkHostName;
         #endregion
@@ -29,30 +29,30 @@ namespace VALVINOR.AN.Diagnostics.Online
 
         private const int DefaultSNMPVariableRefreshTime = 1000;
 
-        private BootModeEventHandler BootModeChanged_event;
+        private BootModeEventHandler bootModeChanged;
         public event BootModeEventHandler BootModeChanged
         {
             add
             {
                 BootModeEventHandler eventHandler;
-                BootModeEventHandler tmpEvent = BootModeChanged_event;
+                BootModeEventHandler tmpEvent = bootModeChanged;
                 do
                 {
                     eventHandler = tmpEvent;
                     BootModeEventHandler newEvent = (BootModeEventHandler)Delegate.Combine(eventHandler, value);
-                    tmpEvent = Interlocked.CompareExchange<BootModeEventHandler>(ref BootModeChanged_event, newEvent, eventHandler);
+                    tmpEvent = Interlocked.CompareExchange<BootModeEventHandler>(ref bootModeChanged, newEvent, eventHandler);
                 }
                 while (tmpEvent != eventHandler);
             }
             remove
             {
                 BootModeEventHandler eventHandler;
-                BootModeEventHandler tmpEvent = BootModeChanged_event;
+                BootModeEventHandler tmpEvent = bootModeChanged;
                 do
                 {
                     eventHandler = tmpEvent;
                     BootModeEventHandler newEvent = (BootModeEventHandler)Delegate.Remove(eventHandler, value);
-                    tmpEvent = Interlocked.CompareExchange<BootModeEventHandler>(ref BootModeChanged_event, newEvent, eventHandler);
+                    tmpEvent = Interlocked.CompareExchange<BootModeEventHandler>(ref bootModeChanged, newEvent, eventHandler);
                 }
                 while (tmpEvent != eventHandler);
             }
@@ -83,7 +83,7 @@ namespace VALVINOR.AN.Diagnostics.Online
 
                 bootState = value;
 
-                if (BootModeChanged_event == null)
+                if (bootModeChanged == null)
                     return;
 
                 string errorText = string.Empty;
@@ -100,9 +100,9 @@ namespace VALVINOR.AN.Diagnostics.Online
                 Statics.TraceError(bootState.ToString());
 
                 if (bootState == BootState.Error || bootState == BootState.Routed)
-                    BootModeChanged_event(this, new BootModeEventArgs(base.Name, "BootModeChanged", base.ErrorCode, errorText, bootState, string.Empty, string.Empty));
+                    bootModeChanged(this, new BootModeEventArgs(base.Name, "BootModeChanged", base.ErrorCode, errorText, bootState, string.Empty, string.Empty));
                 else
-                    BootModeChanged_event(this, new BootModeEventArgs(base.Name, "BootModeChanged", base.ErrorCode, errorText, bootState, _targetType, _targetRuntimeVersion));
+                    bootModeChanged(this, new BootModeEventArgs(base.Name, "BootModeChanged", base.ErrorCode, errorText, bootState, _targetType, _targetRuntimeVersion));
             }
         }
 
@@ -140,9 +140,9 @@ namespace VALVINOR.AN.Diagnostics.Online
 
         private readonly List<string> ListOfSNMPVariablesToRead = new List<string>()
         {_TargetTypeDescription,_ArVersion,_ArBootPhase,_ArBootState,_HostName,
-         _IpAdress, _Inanodenumber};
+         _IpAddress, _Inanodenumber};
 
-        private readonly int _snmpVariableRefeshTime;
+        private readonly int _snmpVariableRefreshTime;
         private bool _connectingCpu;
         private bool _disconnectingCpu;
         private bool _cpuIsConnected;
@@ -160,7 +160,7 @@ namespace VALVINOR.AN.Diagnostics.Online
             this.Service.Connected += OnServiceConnectionChanged;
             this.Service.Disconnected += OnServiceConnectionChanged;
 
-            _snmpVariableRefeshTime = DefaultSNMPVariableRefreshTime;
+            _snmpVariableRefreshTime = DefaultSNMPVariableRefreshTime;
             snmpServiceInitialized = false;
         }
 
@@ -319,7 +319,7 @@ namespace VALVINOR.AN.Diagnostics.Online
                 {
                     reConnect = false;
                     _connectingCpu = true;
-                    ((Base)this).Connect();
+                    this.Connect();
                 }
                 else if (!_disconnectingCpu)
                 {
@@ -474,7 +474,7 @@ namespace VALVINOR.AN.Diagnostics.Online
                 }
 
                 // activate
-                arBootPhase.RefreshTime = _snmpVariableRefeshTime;
+                arBootPhase.RefreshTime = _snmpVariableRefreshTime;
                 arBootPhase.ValueChanged += OnArSNMPValueChanged;
                 arBootPhase.Active = true;
 
@@ -684,7 +684,7 @@ namespace VALVINOR.AN.Diagnostics.Online
                 }
                 else
                 {
-                    variableIpAddress = pNetworkAdapter.Variables[_IpAdress];
+                    variableIpAddress = pNetworkAdapter.Variables[_IpAddress];
                 }
 
                 if (!variableIpAddress.DataValid)
@@ -862,7 +862,7 @@ namespace VALVINOR.AN.Diagnostics.Online
                 return;
 
             snmpNetworkChangedEnabled = true;
-            this.snmpService.SNMP.NetworkAdapters.RefreshTime = _snmpVariableRefeshTime;
+            this.snmpService.SNMP.NetworkAdapters.RefreshTime = _snmpVariableRefreshTime;
             this.snmpService.SNMP.NetworkAdapters.Changed += OnNetworkAdaptersChanged;
         }
 
