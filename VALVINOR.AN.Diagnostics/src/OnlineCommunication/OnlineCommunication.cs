@@ -52,7 +52,7 @@ namespace VALVINOR.AN.Diagnostics.OnlineCommunication
         private readonly string _serviceName = "AS_Service_" + SystemInfo.TickCount;
         private object partnerCpuLock = new object();
         private readonly string _cpuName = "ASCpuObject_" + SystemInfo.TickCount;
-        private bool _doDeinizialize = false;
+        private bool _doDeinitialize = false;
         private bool _onceConnected = false;
         public ConParams conParams;
 
@@ -153,7 +153,7 @@ namespace VALVINOR.AN.Diagnostics.OnlineCommunication
             this.onlineLogger.Write("Constructor", LoggingType.Debug);
             this.onlineLogger.Write("Using LineName: " + OnlineCommunication.PviLineName, LoggingType.Information);
             this._onceConnected = false;
-            this._doDeinizialize = false;
+            this._doDeinitialize = false;
             this.conParams = new ConParams("", "", "", PviLine.INA);
             InitializeService();
         }
@@ -289,7 +289,7 @@ namespace VALVINOR.AN.Diagnostics.OnlineCommunication
             {
                 if (this.onlineCpu.HasPVIConnection)
                 {
-                    this._doDeinizialize = true;
+                    this._doDeinitialize = true;
                     this.onlineCpu.Disconnect();
                     return;
                 }
@@ -301,7 +301,7 @@ namespace VALVINOR.AN.Diagnostics.OnlineCommunication
             if (this.onlineService != null)
             {
                 this.onlineConnection = null;
-                this._doDeinizialize = true;
+                this._doDeinitialize = true;
                 this.onlineService.Disconnect();
             }
         }
@@ -742,7 +742,7 @@ namespace VALVINOR.AN.Diagnostics.OnlineCommunication
         {
             this.onlineCpu.Disconnected -= new PviEventHandler(this.OnCpuDisconnected);
             this.onlineCpu.Dispose();
-            this._doDeinizialize = false;
+            this._doDeinitialize = false;
             this.onlineCpu = null;
             this.actualCommand = Command.None;
             this.commandQueue.Clear();
@@ -854,7 +854,7 @@ namespace VALVINOR.AN.Diagnostics.OnlineCommunication
                 {
                     this.actualCommand = this.commandQueue.First();
                     this.commandQueue.RemoveAt(0);
-                    this.RemoveMultipleChangedCommandesFromQueue();
+                    this.RemoveMultipleChangeCommandsFromQueue();
                     this.ExecuteActualCommand();
                 }
             }
@@ -865,7 +865,7 @@ namespace VALVINOR.AN.Diagnostics.OnlineCommunication
             }
         }
 
-        private void RemoveMultipleChangedCommandesFromQueue()
+        private void RemoveMultipleChangeCommandsFromQueue()
         {
             if (this.actualCommand == Command.DoChange || this.actualCommand == Command.DoChangeWithINAFallback || this.actualCommand == Command.DoConnect || this.actualCommand == Command.DoConnectWithINAFallback)
             {
@@ -983,7 +983,7 @@ namespace VALVINOR.AN.Diagnostics.OnlineCommunication
         private void OnServiceDisconnected(object sender, PviEventArgs eventArgs)
         {
             this.onlineLogger.Write("Service DISCONNECTED ->" + eventArgs.Action + " Fehler: " + eventArgs.ErrorCode, LoggingType.Information);
-            if (this._doDeinizialize)
+            if (this._doDeinitialize)
             {
                 this.onlineService.Dispose();
                 this.onlineService.Error -= new PviEventHandler(this.OnError);
@@ -991,7 +991,7 @@ namespace VALVINOR.AN.Diagnostics.OnlineCommunication
                 this.onlineService.Disconnected -= new PviEventHandler(this.OnServiceDisconnected);
                 this.onlineService = null;
                 OnlineCommunication.instance = null;
-                this._doDeinizialize = false;
+                this._doDeinitialize = false;
             }
         }
 
@@ -1135,7 +1135,7 @@ namespace VALVINOR.AN.Diagnostics.OnlineCommunication
                     _remoteParams = new RemoteParams("", 0);
                 }
             }
-            if (this._doDeinizialize)
+            if (this._doDeinitialize)
             {
                 this.DisposeCpu();
                 this.DeinitializeService();
