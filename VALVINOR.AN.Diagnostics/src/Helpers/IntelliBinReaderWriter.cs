@@ -596,8 +596,8 @@ namespace VALVINOR.AN.Diagnostics.Helpers
 
 					MethodInfo mi = (MethodInfo) infos["Reader"];
 
-					int length1 = this.GetParameterLength(mi.Name);
-					object[] parameters = new object[length1];
+					int parameterCount = this.GetParameterLength(mi.Name);
+					object[] parameters = new object[parameterCount];
 					if (parameters.Length > 0)
 					{
 						if (parameters.Length > 1)
@@ -844,32 +844,32 @@ namespace VALVINOR.AN.Diagnostics.Helpers
 					{
 						value = pNode.ChildNodes[i].Attributes["Value"].Value;
 					}
-					object obj = null;
+					object entryValue = null;
 					if (!string.IsNullOrEmpty(value))
 					{
 						if (methodType.Equals("STRING"))
 						{
-							obj = new StringCollection(){ value};
+							entryValue = new StringCollection(){ value};
 						}
 						else
 						{
 							MethodInfo mi = (MethodInfo) infos["Reader"];
-							obj = Convert.ChangeType(value, mi.ReturnType);
+							entryValue = Convert.ChangeType(value, mi.ReturnType);
 						}
 					}
 					else
 					{
 						if (methodType.Equals("STRING"))
 						{
-							obj = null;
+							entryValue = null;
 						}
 						else
 						{
-							obj = 0;
+							entryValue = 0;
 						}
 					}
 
-					values[i] = obj;
+					values[i] = entryValue;
 				}
 				pRecordList.Add(id, values);
 			}
@@ -879,31 +879,31 @@ namespace VALVINOR.AN.Diagnostics.Helpers
 				{
 					value = pNode.Attributes["Value"].Value;
 				}
-				object obj = null;
+				object entryValue = null;
 				if (!string.IsNullOrEmpty(value))
 				{
 					if (methodType.Equals("STRING"))
 					{
-						obj = new StringCollection(){ value};
+						entryValue = new StringCollection(){ value};
 					}
 					else
 					{
 						MethodInfo mi = (MethodInfo) infos["Reader"];
-						obj = Convert.ChangeType(value, mi.ReturnType);
+						entryValue = Convert.ChangeType(value, mi.ReturnType);
 					}
 				}
 				else
 				{
 					if (methodType.Equals("STRING"))
 					{
-						obj = null;
+						entryValue = null;
 					}
 					else
 					{
-						obj = 0;
+						entryValue = 0;
 					}
 				}
-				pRecordList.Add(id, obj);
+				pRecordList.Add(id, entryValue);
 			}
 
 			return error;
@@ -1260,12 +1260,12 @@ namespace VALVINOR.AN.Diagnostics.Helpers
                     	XmlNode type = attributes.GetNamedItem("Type");
                     	MethodInfos methods = new MethodInfos();
                     	XmlNode reader = attributes.GetNamedItem("Reader");
-                    	Type binType = typeof(BinaryReader);
-                    	MethodInfo readerInfo = binType.GetMethod(reader.Value);
+                    	Type readerType = typeof(BinaryReader);
+                    	MethodInfo readerInfo = readerType.GetMethod(reader.Value);
                     	methods.Add("Reader", readerInfo);
                     	XmlNode writer = attributes.GetNamedItem("Writer");
-                    	Type binType1 = typeof(BinaryWriter);
-                    	MethodInfo writerInfo = binType1.GetMethod(writer.Value);
+                    	Type writerType = typeof(BinaryWriter);
+                    	MethodInfo writerInfo = writerType.GetMethod(writer.Value);
                     	methods.Add("Writer", writerInfo);
                     	this.methodInfos.Add(type.Value, methods);
                 	}
