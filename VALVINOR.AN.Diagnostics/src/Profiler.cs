@@ -496,7 +496,7 @@ namespace VALVINOR.AN.Diagnostics
           // At first the xml file needs to read out here manually,
           // to get the correct AR version/System generation from the xml content
           // The progress bar for this needs to bo set also manualy
-          string ARVersion = string.Empty;
+          string arVersion = string.Empty;
 
           reader = new XmlTextReader(pFilePath);
           reader.WhitespaceHandling = WhitespaceHandling.None;
@@ -510,10 +510,10 @@ namespace VALVINOR.AN.Diagnostics
                 switch (reader.Name)
                 {
                   case "ARVersion":
-                    ARVersion = reader["Value"];
-                    if (!ARVersion.Contains("."))
+                    arVersion = reader["Value"];
+                    if (!arVersion.Contains("."))
                     {
-                      ARVersion = ARVersion.Insert(2, ".");
+                      arVersion = arVersion.Insert(2, ".");
                     }
                     break;
 
@@ -536,7 +536,7 @@ namespace VALVINOR.AN.Diagnostics
                 break;
             }
 
-            if (!string.IsNullOrEmpty(ARVersion) && !string.IsNullOrEmpty(systemGenerationString))
+            if (!string.IsNullOrEmpty(arVersion) && !string.IsNullOrEmpty(systemGenerationString))
               break;
           }
           reader.Close();
@@ -554,7 +554,7 @@ namespace VALVINOR.AN.Diagnostics
             return (false);
           }
 
-          Statics.AutomationRuntimeFeatures features = Statics.GetARVersionFeatures(ARVersion, SystemGeneration);
+          Statics.AutomationRuntimeFeatures features = Statics.GetARVersionFeatures(arVersion, SystemGeneration);
           if ((features & Statics.AutomationRuntimeFeatures.ProfilerVersion2000) == Statics.AutomationRuntimeFeatures.ProfilerVersion2000)
           {
             this.version = Profiler.Version2000;
