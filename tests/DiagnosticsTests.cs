@@ -1,4 +1,4 @@
-// Issue 3, jobs 1-4 and 9: library 001's profiler part (Profiler, DefinitionModule, IntelliBinReaderWriter with
+// The profiler part of library VALVINOR.AN.Diagnostics (Profiler, DefinitionModule, IntelliBinReaderWriter with
 // ProfilerConfiguration.xml) and Extension.IsConnectedOverAnsl. Input module files are made here through the
 // BRModules stand-in, input XML as text; each test works in its own temp folder.
 using System;

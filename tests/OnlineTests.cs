@@ -1,4 +1,4 @@
-// Issue 3, jobs 5-8: the PLC-online part of library 001 (OnlineCommunication, SnmpCommunication) against the
+// The PLC-online part of library VALVINOR.AN.Diagnostics (OnlineCommunication, SnmpCommunication) against the
 // PVI stand-in (stubs/PviServices); the CPUs and SNMP adapters are lines of a device-state file per test.
 using System;
 using System.Collections.Generic;

@@ -12,7 +12,7 @@
 //   pvi.snmp.<mac>.<variable>=value   an SNMP network adapter with its variables: targetTypeDescription, arVersion,
 //                                     arBootPhase, arState, hostName, ipAddress, inaNodeNumber (arBootPhase: 10 start-up,
 //                                     20 firmware, 30 init, 40 boot AR, 50 ready; arState: 1 run, 2 service, 3 diagnose;
-//                                     see 001's Online/BootState.cs)
+//                                     see Online/BootState.cs of VALVINOR.AN.Diagnostics)
 //   pvi.version=4.x                   the version that GetPVIVersionInfo reports ("§PVI Setup§")
 // <id> of a CPU: the destination of its connection (ANSL or TCP/IP /DAIP= or /IP=, or TcpIp.DestinationIpAddress),
 // else its station (/DA=n), else its name. The modules of a CPU are the files in the folder "pvi.<id>" beside

@@ -1,5 +1,5 @@
 // Stand-in for the PVI objects below a CPU (tasks, variables, modules) of the maker's PviServices; the values
-// come from the device-state file (keys: see Pvi.cs). Written from the callers in 001 and the CalteLor trigger.
+// come from the device-state file (keys: see Pvi.cs). Written from the callers in VALVINOR.AN.Diagnostics and the CalteLor trigger.
 using System;
 using System.Collections.Generic;
 using System.Globalization;

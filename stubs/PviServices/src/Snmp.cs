@@ -1,6 +1,6 @@
 // Stand-in for the SNMP part of the maker's PviServices (search of the B&R network adapters and their SNMP
 // variables). The adapters are the pvi.snmp.<mac>.<variable> keys of the device-state file (see Pvi.cs);
-// a search answers after the SNMP response timeout. Written from the callers in 001 (Online/SnmpCpu.cs).
+// a search answers after the SNMP response timeout. Written from the callers in VALVINOR.AN.Diagnostics (Online/SnmpCpu.cs).
 using System;
 using System.Collections;
 using System.Collections.Generic;
