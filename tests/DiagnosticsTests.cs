@@ -152,7 +152,7 @@ namespace Tests
             return string.Join(" ", records.Keys.Cast<string>().OrderBy(k => k).Select(k => k + "=" + Show(records[k])));
         }
 
-        // Job 1: target type and profiler version of an AR version.
+        // Target type and profiler version of an AR version.
         [Theory]
         [InlineData("V2.60", TargetType.SG4)]
         [InlineData("V260", TargetType.SG4)]
@@ -185,7 +185,7 @@ namespace Tests
             Assert.Equal(expected, Profiler.GetProfilerVersion(runtimeVersion, targetType));
         }
 
-        // Job 2: a module file read on the background worker, with progress and the finished event; the APIInfo
+        // A module file read on the background worker, with progress and the finished event; the APIInfo
         // section missing from the module is made from the version.
         [Fact]
         public void LoadFile_ReadsAModuleFile()
@@ -290,7 +290,7 @@ namespace Tests
             Assert.Equal(new[] { "Error -1 " + Text("ErrorNoBrModule"), "Error -1 " + Text("ErrorReadingInProgress"), "Read -1" }, Events);
         }
 
-        // Job 3: saved as .xpc and as .pc, the configuration loads back to the same data.
+        // Saved as .xpc and as .pc, the configuration loads back to the same data.
         [Theory]
         [InlineData("V2.60", "SG4", "out.xpc")]
         [InlineData("V2.85", "SGC", "out.pc")]
@@ -349,7 +349,7 @@ namespace Tests
             Assert.False(File.Exists(Path.Combine(dir, "out.br")));
         }
 
-        // Job 4: IntelliBinReaderWriter over a configuration of its own.
+        // IntelliBinReaderWriter over a configuration of its own.
         const string TestConfig = @"<Binary>
  <Methods><Info Type='UINT' Reader='ReadUINT' Writer='WriteUINT'/><Info Type='INT' Reader='ReadINT' Writer='WriteINT'/>
   <Info Type='USINT' Reader='ReadUSINT' Writer='WriteUSINT'/><Info Type='REAL' Reader='ReadREAL' Writer='WriteREAL'/>
@@ -476,7 +476,7 @@ namespace Tests
         }
     }
 
-    // Job 9: a CPU counts as connected over ANSL only while it is connected over an ANSL device.
+    // A CPU counts as connected over ANSL only while it is connected over an ANSL device.
     [Collection("DeviceFile")]
     public class DiagnosticsAnslTests : IDisposable
     {

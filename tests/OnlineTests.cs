@@ -118,7 +118,7 @@ namespace Tests
             return oc;
         }
 
-        // Job 5: INA, ANSL, and automatic ANSL that falls back to INA for a runtime below A4.08 (only when automatic).
+        // INA, ANSL, and automatic ANSL that falls back to INA for a runtime below A4.08 (only when automatic).
         [Theory]
         [InlineData(PviLine.INA, "plc1", "Ready Connect 0 A4.08", false, PviLine.INA)]
         [InlineData(PviLine.ANSL, "plc1", "Ready Connect 0 A4.08", true, PviLine.ANSL)]
@@ -138,7 +138,7 @@ namespace Tests
             Assert.Equal(lineAfter, oc.conParams.line);
         }
 
-        // Job 5: a CPU that answers on no line: ANSL, INA fallback, ANSL again, then one ConnectionReady with the error.
+        // A CPU that answers on no line: ANSL, INA fallback, ANSL again, then one ConnectionReady with the error.
         [Fact]
         public void ConnectCpu_UnreachableCpu_TriesInaAndAnslAgain()
         {
@@ -153,7 +153,7 @@ namespace Tests
             Assert.False(oc.IsCpuConnectedOverAnsl);
         }
 
-        // Job 5: ConnectCpu on a connected CPU changes the connection; the same connection again gives 4804.
+        // ConnectCpu on a connected CPU changes the connection; the same connection again gives 4804.
         [Fact]
         public void ConnectCpu_WhenConnected_ChangesConnection()
         {
@@ -170,7 +170,7 @@ namespace Tests
             Assert.Equal("plc2", oc.GetCentralCpu().Connection.TcpIp.DestinationIpAddress);
         }
 
-        // Job 5: commands given while one runs wait in the queue; changes in a row are merged into the last one.
+        // Commands given while one runs wait in the queue; changes in a row are merged into the last one.
         [Fact]
         public void Commands_WhileConnecting_AreQueued()
         {
@@ -189,7 +189,7 @@ namespace Tests
             Assert.Equal("", oc.conParams.connectionParam);
         }
 
-        // Job 5: remote PVI manager, timeouts, the PVI version and the logger entries.
+        // Remote PVI manager, timeouts, the PVI version and the logger entries.
         [Fact]
         public void Service_TakesRemoteParametersAndKeepsLoggerEntries()
         {
@@ -217,7 +217,7 @@ namespace Tests
             }
         }
 
-        // Job 6: the module file goes onto the PLC with progress, then ModuleDownloadReady.
+        // The module file goes onto the PLC with progress, then ModuleDownloadReady.
         [Fact]
         public void DownloadModule_CopiesTheModuleWithProgress()
         {
@@ -235,7 +235,7 @@ namespace Tests
             Assert.Equal(data, File.ReadAllBytes(Path.Combine(dir, "pvi.plc1", "profiler.br")));
         }
 
-        // Job 6: a cancelled download ends with an error and leaves no module; without a connection nothing starts.
+        // A cancelled download ends with an error and leaves no module; without a connection nothing starts.
         [Fact]
         public void CancelDownload_StopsTheDownload()
         {
@@ -258,7 +258,7 @@ namespace Tests
             Assert.Equal(1, Events.Count(e => e.StartsWith("Downloaded")));
         }
 
-        // Job 7: a partner CPU is a second CPU over the same line whose connection names the given address.
+        // A partner CPU is a second CPU over the same line whose connection names the given address.
         [Theory]
         [InlineData(PviLine.ANSL, "/DAIP=plc1 /REPO=11159 /PT=11169")]
         [InlineData(PviLine.INA, "/IP=plc1 /REPO=11159")]
@@ -278,7 +278,7 @@ namespace Tests
             Assert.False(partner.HasPVIConnection);
         }
 
-        // Job 8: SNMP follows the boot phase of a CPU that is starting up until it is connected and running.
+        // SNMP follows the boot phase of a CPU that is starting up until it is connected and running.
         [Fact]
         public void SnmpBootMode_FollowsTheBootPhase()
         {
@@ -294,7 +294,7 @@ namespace Tests
             WaitFor("Ready Connect 0");
         }
 
-        // Job 8: the adapter of the CPU is found by its IP address, its host name or its INA node number.
+        // The adapter of the CPU is found by its IP address, its host name or its INA node number.
         [Theory]
         [InlineData("/DAIP=127.0.0.5 /PT=11169", PviLine.ANSL, "127.0.0.5")]
         [InlineData("/DAIP=plc5 /PT=11169", PviLine.ANSL, "plc5")]
@@ -322,7 +322,7 @@ namespace Tests
             }
         }
 
-        // Job 8: an adapter of the connected CPU that SNMP shows offline: the boot state is the CPU's boot mode.
+        // An adapter of the connected CPU that SNMP shows offline: the boot state is the CPU's boot mode.
         [Fact]
         public void SnmpCpu_AdapterOfflineWhileConnected_TakesTheCpuBootMode()
         {
@@ -348,7 +348,7 @@ namespace Tests
             }
         }
 
-        // Job 8: two adapters that answer for one CPU are an error.
+        // Two adapters that answer for one CPU are an error.
         [Fact]
         public void SnmpCpu_TwoAdaptersForOneCpu_IsAnError()
         {

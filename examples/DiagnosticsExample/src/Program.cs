@@ -71,10 +71,10 @@ namespace DiagnosticsExample
                     Console.WriteLine("  {0} = {1}", id, Text(records[id]));
             }
 
-            string name0 = Path.GetFileNameWithoutExtension(file);
+            string baseName = Path.GetFileNameWithoutExtension(file);
             foreach (string extension in new[] { ".xpc", ".pc" })
             {
-                string target = outDir.TrimEnd('/', '\\') + "\\" + name0 + extension; // the library splits the folder off at '\\'
+                string target = outDir.TrimEnd('/', '\\') + "\\" + baseName + extension; // the library splits the folder off at '\\'
                 if (!Run(() => module.SaveFile(target), finished, ref ok))
                     return 1;
             }
