@@ -201,8 +201,8 @@ namespace TwinCAT.Ads
 		static byte[] ToBytes(string value, int length)
 		{
 			CultureInfo c = CultureInfo.InvariantCulture;
-			bool flag;
-			if (bool.TryParse(value, out flag)) value = flag ? "1" : "0";
+			bool boolValue;
+			if (bool.TryParse(value, out boolValue)) value = boolValue ? "1" : "0";
 			switch (length)
 			{
 				case 1: return new byte[] { (byte)Convert.ToInt32(value, c) };
