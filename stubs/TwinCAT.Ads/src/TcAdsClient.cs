@@ -168,7 +168,7 @@ namespace TwinCAT.Ads
 					byte[] data;
 					try
 					{
-						typed = n.Type == typeof(bool) ? (object)(value == "1" || value.Equals("True", StringComparison.OrdinalIgnoreCase)) : Convert.ChangeType(value, n.Type ?? typeof(string), CultureInfo.InvariantCulture);
+						typed = n.Type == typeof(bool) ? (value == "1" || value.Equals("True", StringComparison.OrdinalIgnoreCase)) : Convert.ChangeType(value, n.Type ?? typeof(string), CultureInfo.InvariantCulture);
 						data = ToBytes(value, n.Length);
 					}
 					catch (Exception) { continue; } // a value the symbol's type can't hold: the PLC would not have it
