@@ -168,7 +168,7 @@ namespace TwinCAT.Ads
 					byte[] data;
 					try
 					{
-						typed = n.Type == typeof(bool) ? (object)(value == "1" || value.Equals("True", StringComparison.OrdinalIgnoreCase)) : Convert.ChangeType(value, n.Type ?? typeof(string), CultureInfo.InvariantCulture);
+						typed = n.Type == typeof(bool) ? (value == "1" || value.Equals("True", StringComparison.OrdinalIgnoreCase)) : Convert.ChangeType(value, n.Type ?? typeof(string), CultureInfo.InvariantCulture);
 						data = ToBytes(value, n.Length);
 					}
 					catch (Exception) { continue; } // a value the symbol's type can't hold: the PLC would not have it
@@ -201,8 +201,8 @@ namespace TwinCAT.Ads
 		static byte[] ToBytes(string value, int length)
 		{
 			CultureInfo c = CultureInfo.InvariantCulture;
-			bool flag;
-			if (bool.TryParse(value, out flag)) value = flag ? "1" : "0";
+			bool boolValue;
+			if (bool.TryParse(value, out boolValue)) value = boolValue ? "1" : "0";
 			switch (length)
 			{
 				case 1: return new byte[] { (byte)Convert.ToInt32(value, c) };
