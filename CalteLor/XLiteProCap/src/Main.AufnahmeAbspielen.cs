@@ -52,14 +52,14 @@ namespace CalteLor
                         {
                             fsImageShow[iSlot] = File.Open(PCRFiles[cobSelectAufnahme[iSlot].SelectedIndex].ToString(), FileMode.Open, FileAccess.Read);
                             fsImageLength[iSlot] = getImageLengthFromPCR(fsImageShow[iSlot]);
-                            i = (int)(((fsImageShow[iSlot].Length - 100) / fsImageLength[iSlot]) - 1);
+                            i = (int)(((fsImageShow[iSlot].Length - iLengthHeader) / fsImageLength[iSlot]) - 1);
                             bShowStream[iSlot] = true;
                         }
                         else if (sPfadDirekt.EndsWith(".pcr"))
                         {
                             fsImageShow[iSlot] = File.Open(sPfadDirekt, FileMode.Open, FileAccess.Read);
                             fsImageLength[iSlot] = getImageLengthFromPCR(fsImageShow[iSlot]);
-                            i = (int)(((fsImageShow[iSlot].Length - 100) / fsImageLength[iSlot]) - 1);
+                            i = (int)(((fsImageShow[iSlot].Length - iLengthHeader) / fsImageLength[iSlot]) - 1);
                             bShowStream[iSlot] = true;
                         }
                     }
@@ -438,7 +438,7 @@ namespace CalteLor
             byte[] bZeit = new byte[1];
             
             iBlockSave = 0;
-            sBeschrTag = GetMessageString(iAufnahmeSecondsMax);
+            sBeschrTag = GetMessageString(60);
             sBeschrStunde = GetMessageString(61); //Stunde
             sBeschrMinute = GetMessageString(62); //Minute
             sBeschrSekunde = GetMessageString(63); //Sekunde
@@ -705,7 +705,7 @@ namespace CalteLor
             if (bFlagSignaleAufzeichnen) bFlagSignaleAufzeichnen = false;
             if (fsDirek != null)
             {
-                UserInfo(true, iLengthRecName, false);
+                UserInfo(true, 81, false);
                 fsDirek.Close();
                 UserInfo(false, 0, true);
             }
@@ -823,7 +823,7 @@ namespace CalteLor
             String sZusatz = "";
             if (timValue.Milliseconds < 10)
                 sZusatz = "00";
-            else if (timValue.Milliseconds < iLengthHeader)
+            else if (timValue.Milliseconds < 100)
                 sZusatz = "0";
 
             sReturn = sReturn + timValue.Seconds.ToString() + "," + sZusatz + timValue.Milliseconds.ToString() + " " + sBeschrSekunde;
@@ -863,7 +863,7 @@ namespace CalteLor
             String sZusatz2 = "";
             if (timeValue.Milliseconds < 10)
                 sZusatz2 = "00";
-            else if (timeValue.Milliseconds < iLengthHeader)
+            else if (timeValue.Milliseconds < 100)
                 sZusatz2 = "0";
 
             sZusatz = sZusatz2 + timeValue.Milliseconds.ToString();

@@ -68,7 +68,7 @@ namespace CalteLor
 		{
 			int iImageCounter = 0;
 			string sStartTime = "";
-			byte[] bStartTime = new byte[iLengthRecodrTimestampBuffer];
+			byte[] bStartTime = new byte[iLengthRecordTimestampBuffer];
 			string sRecName = "";
 			byte[] bRecName = new byte[iLengthRecName];
 			byte[] bThresMax = new byte[215];
@@ -358,7 +358,7 @@ namespace CalteLor
 			}
 
 			if (bSigState)
-				StatusMessageShow(iLengthImageTimestampBuffer, false, true);
+				StatusMessageShow(15, false, true);
 
 			WriteReady(true);
 
@@ -670,7 +670,7 @@ namespace CalteLor
 			}
 			catch (Exception ex)
 			{
-				StatusMessageShow(GetMessageString(iLengthRecodrTimestampBuffer) + ex.Message, true, true);
+				StatusMessageShow(GetMessageString(19) + ex.Message, true, true);
 				return false;
 			}
 		}

@@ -204,7 +204,7 @@ namespace CalteLor
                 Byte[] imgArray = new Byte[5000000];
 
                 //read imgBytes
-                fs.Seek(100, System.IO.SeekOrigin.Begin);
+                fs.Seek(iLengthHeader, System.IO.SeekOrigin.Begin);
                 int iErr = fs.Read(imgArray, 0, imgArray.Length);
 
                 MemoryStream ms = new MemoryStream(imgArray);
@@ -274,18 +274,18 @@ namespace CalteLor
                         FileStream F = File.Open(di.ToString() + f.Name, FileMode.Open, FileAccess.Read);
 
                         //Timestamp lesen
-                        long iImageLenght = getImageLengthFromPCR(F);
+                        long iImageLength = getImageLengthFromPCR(F);
                         F.Seek(0, SeekOrigin.Begin);
-                        Byte[] imgTimestamp = new Byte[iLengthRecodrTimestampBuffer];
+                        Byte[] imgTimestamp = new Byte[iLengthRecordTimestampBuffer];
                         Byte[] imgInfos = new Byte[iLengthRecName];
                         int iCountBytes = F.Read(imgTimestamp, 0, imgTimestamp.Length);
 
-                        F.Seek(19, SeekOrigin.Begin);
+                        F.Seek(iLengthRecordTimestampBuffer, SeekOrigin.Begin);
                         iCountBytes = F.Read(imgInfos, 0, imgInfos.Length);
                         _timestamp = ByteArrayToString(imgTimestamp);
                         _recName = ByteArrayToString(imgInfos);
                         _recName = _recName.TrimEnd(';');
-                        _bildAnzahl = (int)((F.Length - 100) / iImageLenght);
+                        _bildAnzahl = (int)((F.Length - iLengthHeader) / iImageLength);
 
                         F.Close();
                         F.Dispose();

@@ -285,12 +285,12 @@ namespace CalteLor
             {
                 trbDauerAufnahme.Maximum = 1000;
                 lblAufnDauerNOL.Text = GetMessageString(65) + " [" + GetMessageString(66) + "]";
-                if (trbDauerAufnahme.Value < iLengthHeader)
+                if (trbDauerAufnahme.Value < 100)
                 {
-                    trbDauerAufnahme.Value = iLengthHeader;
+                    trbDauerAufnahme.Value = 100;
                     txtDauerAufnahmeNOL.Text = "100";
                 }
-                trbDauerAufnahme.Minimum = iLengthHeader;
+                trbDauerAufnahme.Minimum = 100;
                 iDauerAufnahmeFaktor = 1;
             }
             else
@@ -458,9 +458,9 @@ namespace CalteLor
 
         private bool CamBasicParaReadSet()
         {
-            int minwidth = iLengthHeader;
+            int minwidth = 100;
             int maxwidth = 1000;
-            int minheight = iLengthHeader;
+            int minheight = 100;
             int maxheight = 1000;
             iCamParaWidthSteps = 16;
             iCamParaHeightSteps = 16;
@@ -468,7 +468,7 @@ namespace CalteLor
             int mingain = 0;
             int iscolor = 0;
             iCamParaFpsMax = 1000;
-            int iCamMinExp = iLengthHeader;
+            int iCamMinExp = 100;
             int iCamMaxExp = 5000;
             int iSamplingNum = 0; 
 
@@ -546,7 +546,7 @@ namespace CalteLor
                     CamuEye.Timing.Exposure.GetRange(out dMinExp, out dMaxExp, out iDefaultExp);
                     iCamMinExp = Convert.ToInt32(dMinExp*1000);
                     iCamMaxExp = Convert.ToInt32(dMaxExp*1000);
-                    maxgain = iLengthHeader;
+                    maxgain = 100;
                     uEye.Types.Range<double> FpsRange;
                     CamuEye.Timing.Framerate.GetFrameRateRange(out FpsRange);                    
                     iCamParaFpsMax = Convert.ToInt16(FpsRange.Maximum);

@@ -212,7 +212,7 @@ namespace CalteLor
                             if (bFile == true)
                             {
                                 fs = new FileStream(PCRFiles[iNr].ToString(), FileMode.Open);
-                                fs.Seek(100, SeekOrigin.Begin);
+                                fs.Seek(iLengthHeader, SeekOrigin.Begin);
                                 byte[] by = new byte[5000000];
                                 int iLaenge = fs.Read(by, 0, by.Length);
                                 MemoryStream msOne = new MemoryStream(by);
@@ -881,7 +881,7 @@ namespace CalteLor
                         if (bFile == true)
                         {
                             FileStream fs = new FileStream(PCRFiles[iNr].ToString(), FileMode.Open);
-                            fs.Seek(100, SeekOrigin.Begin);
+                            fs.Seek(iLengthHeader, SeekOrigin.Begin);
                             byte[] by = new byte[5000000];
                             int iLaenge = fs.Read(by, 0, by.Length);
                             fs.Close();

@@ -20,7 +20,7 @@ namespace CalteLor
     {
         #region Variablendeklaration
 
-        Stopwatch stpwatschTest = new Stopwatch();
+        Stopwatch stpwatchTest = new Stopwatch();
 
         //Create an Xml Document Objekt
         private const string sSalt = "SALT_PLACEHOLDER"; //Salt für die Verschlüsselung des Passwort
@@ -88,7 +88,7 @@ namespace CalteLor
         //Constanten für alle Puffer
         private const int iLengthSignalsBuffer = 200;           //scheint nicht ausgewertet zu werden
         private const int iLengthImageTimestampBuffer = 15;
-        private const int iLengthRecodrTimestampBuffer = 19;
+        private const int iLengthRecordTimestampBuffer = 19;
         private const int iLengthRecName = 81;
         private const int iLengthHeader = 100;
         private const int iImageBufferLength = 5000000;

@@ -163,7 +163,7 @@ namespace CalteLor
             try
             {
                 byte[] bFrame = new byte[5000000];
-                fs.Seek(100, SeekOrigin.Begin);
+                fs.Seek(iLengthHeader, SeekOrigin.Begin);
                 int rd = fs.Read(bFrame, 0, bFrame.Length);
 
                 MemoryStream ms = new MemoryStream(bFrame);
@@ -230,19 +230,19 @@ namespace CalteLor
                         f.Seek(0, SeekOrigin.Begin);
 
                         //Bytearray Größen anpassen
-                        Byte[] b = new Byte[iLengthRecodrTimestampBuffer];
+                        Byte[] b = new Byte[iLengthRecordTimestampBuffer];
                         Byte[] bname = new Byte[iLengthRecName];
 
                         int rd = f.Read(b, 0, b.Length);
 
-                        f.Seek(19, SeekOrigin.Begin);
+                        f.Seek(iLengthRecordTimestampBuffer, SeekOrigin.Begin);
 
                         rd = f.Read(bname, 0, bname.Length);
 
                         sDatum = ByteArrayToString(b);
                         sFilename = ByteArrayToString(bname);
                         sFilename = sFilename.TrimEnd(';');
-                        iNumFrames = (int)((f.Length - 100) / iDataLength); //100Bytes von Metadaten abziehen
+                        iNumFrames = (int)((f.Length - iLengthHeader) / iDataLength); //100Bytes von Metadaten abziehen
 
                         f.Close(); f.Dispose();
 
@@ -708,35 +708,35 @@ namespace CalteLor
             foreach (XmlNode xnSingle in xmlRootSprache.ChildNodes)
             {
                 Control[] cCont = this.Controls.Find(xnSingle.Name, true);
-                XmlNode xnClild = xnSingle.SelectSingleNode(cobSprachumschaltungNOL.Text);
+                XmlNode xnChild = xnSingle.SelectSingleNode(cobSprachumschaltungNOL.Text);
                 try
                 {
                     if (xnSingle.Name.Substring(0, 3) == "cob")
                     {
                         ComboBox comboBoxControl = (ComboBox)cCont[0];
                         comboBoxControl.Items.Clear();
-                        if (xnClild.InnerText == "") continue;
-                        var tokens = xnClild.InnerText.Split(',');
+                        if (xnChild.InnerText == "") continue;
+                        var tokens = xnChild.InnerText.Split(',');
                         foreach (var Token in tokens) comboBoxControl.Items.Add(Token);
                         comboBoxControl.SelectedIndex = 0;
                     }
                     else if (xnSingle.Name.Substring(0, 4) == "stat")
                     {
                         ToolStripItem[] statusBarControl = statusBarMain.Items.Find(xnSingle.Name, true);
-                        statusBarControl[0].Text = xnClild.InnerText;
+                        statusBarControl[0].Text = xnChild.InnerText;
 
                     }
                     else if (xnSingle.Name.Substring(0, 3) == "frm")
                     {
-                        frmUser.Text = xnClild.InnerText;
+                        frmUser.Text = xnChild.InnerText;
                     }
-                    else if (xnClild.InnerText.Contains(','))
+                    else if (xnChild.InnerText.Contains(','))
                     {
-                        if (xnClild.InnerText == "") continue;
-                        var tokens = xnClild.InnerText.Split(',');
+                        if (xnChild.InnerText == "") continue;
+                        var tokens = xnChild.InnerText.Split(',');
                         cCont[0].Text = tokens[0];
                     }
-                    else cCont[0].Text = xnClild.InnerText;
+                    else cCont[0].Text = xnChild.InnerText;
                 }
                 catch { }
             }
@@ -761,8 +761,8 @@ namespace CalteLor
             foreach (XmlNode xnSingle in xmlRootSprache.ChildNodes)
             {
                 Control[] cCont = this.Controls.Find(xnSingle.Name, true);
-                XmlNode xnClild = xnSingle.SelectSingleNode(cobSprachumschaltungNOL.Text);
-                try { toolTip1.SetToolTip(cCont[0], xnClild.InnerText); }
+                XmlNode xnChild = xnSingle.SelectSingleNode(cobSprachumschaltungNOL.Text);
+                try { toolTip1.SetToolTip(cCont[0], xnChild.InnerText); }
                 catch { continue; }
 
                 //Extra-ToolTip für LogoPIC

@@ -21,7 +21,7 @@ namespace CalteLor
         // Constants
         public bool pelmevexVersion = true;
         private const string sSalt = "<SALT_PLACEHOLDER>";
-        System.Diagnostics.Stopwatch stpwatschTest = new System.Diagnostics.Stopwatch(); 
+        System.Diagnostics.Stopwatch stpwatchTest = new System.Diagnostics.Stopwatch(); 
         // Members
         private System.Xml.XmlNode xmlRoot, xmlRootSprache;
         XmlNode root;
@@ -146,7 +146,7 @@ namespace CalteLor
         private string sPathDirekt;
         private const int iLengthSignalsBuffer = 200;
         private const int iLengthImageTimestampBuffer = 15;
-        private const int iLengthRecodrTimestampBuffer = 19;
+        private const int iLengthRecordTimestampBuffer = 19;
         private const int iLengthRecName = 81;
         private const int iLengthHeader = 100;
         private const int iImageBufferLength = 5000000;
