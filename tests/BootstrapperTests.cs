@@ -14,7 +14,7 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// Bootstrapper 006 run by the Burn stand-in, as setup.exe would run it. Windows are driven by
+    /// Bootstrapper Pylon.Setup.Redistributable.BA run by the Burn stand-in, as setup.exe would run it. Windows are driven by
     /// <see cref="WizardDriver"/> inside the AppDomain the stand-in creates for the BA.
     /// </summary>
     public class BootstrapperTests : IDisposable

@@ -15,7 +15,7 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// Issue 5: the CalteLor programs 007 (X.Lite ProCap, alias xlite) and 005 (pelmevex OC29, alias oc29), started in
+    /// The CalteLor programs X.Lite ProCap (alias xlite) and pelmevex OC29 (alias oc29), started in
     /// their own data folders with a stand-in camera from the device-state file. Recording tests begin behind the
     /// licence check: Main is set up as after a successful CamMainConnect (camera open, CamBasicParaReadSet done).
     /// </summary>
@@ -87,7 +87,7 @@ namespace Tests
                     ud.Save(Path.Combine(Daten, "UserData.xml"));
                     if (kamera != null) File.WriteAllText(Geraet, "camera=" + kamera + "\ncamera.serial=40112233\n");
                 }
-                // files the programs open beside the exe (005) and in the working directory (Play/Pause.png)
+                // files the programs open beside the exe (pelmevex OC29) and in the working directory (Play/Pause.png)
                 Daneben(bin, Application.StartupPath, "pelmevex.ico", "pelmevexLogo.png");
                 Daneben(bin, Environment.CurrentDirectory, "Play.png", "Pause.png");
                 if (!File.Exists("LogFile.txt")) angelegt.Add(Path.GetFullPath("LogFile.txt"));
@@ -240,7 +240,7 @@ namespace Tests
             return new Prog(prog, kamera, vorStart);
         }
 
-        // Job 1: start without camera: texts of the language, user data read and saved, configs listed, message 1.
+        // Start without camera: texts of the language, user data read and saved, configs listed, message 1.
         [Theory, InlineData("xlite"), InlineData("oc29")]
         public void Start_OhneKamera_Meldung1_Nutzerdaten_Konfigurationen(string prog)
         {
@@ -279,7 +279,7 @@ namespace Tests
             Directory.Delete(p.Temp, true);
         }
 
-        // Job 1: an attached camera that is not unlocked: the unlock form with its serial, recording stays disabled;
+        // An attached camera that is not unlocked: the unlock form with its serial, recording stays disabled;
         // the code typed in goes into the first free KameraN, and it makes nothing pass at the next start.
         [Theory, InlineData("xlite"), InlineData("oc29")]
         public void Start_KameraNichtFreigeschaltet_Freischaltform_AufnahmeGesperrt(string prog)
@@ -310,7 +310,7 @@ namespace Tests
             finally { p2.Dispose(); }
         }
 
-        // Job 2: language switch: texts, tooltips, lists and messages change, the choice is saved.
+        // Language switch: texts, tooltips, lists and messages change, the choice is saved.
         [Theory, InlineData("xlite"), InlineData("oc29")]
         public void Sprachumschaltung_Englisch(string prog)
         {
@@ -333,7 +333,7 @@ namespace Tests
             Directory.Delete(p.Temp, true);
         }
 
-        // Job 3: camera settings reach the stand-in camera; wrong input gives messages 38/39 and keeps the value.
+        // Camera settings reach the stand-in camera; wrong input gives messages 38/39 and keeps the value.
         [Theory, InlineData("xlite"), InlineData("oc29")]
         public void Kameraeinstellungen_ErreichenKamera_FalscheEingabe38und39(string prog)
         {
@@ -375,7 +375,7 @@ namespace Tests
             finally { p.Dispose(); }
         }
 
-        // Job 4: direct save records into a .pcr with live view and FPS display until Stop.
+        // Direct save records into a .pcr with live view and FPS display until Stop.
         [Theory, InlineData("xlite"), InlineData("oc29")]
         public void Aufnahme_Direktspeichern_BisStopp(string prog)
         {
@@ -395,7 +395,7 @@ namespace Tests
             finally { p.Dispose(); }
         }
 
-        // Job 5: a recording in memory (under Mono it ends at the memory limit) saved into the slot folder and listed.
+        // A recording in memory (under Mono it ends at the memory limit) saved into the slot folder and listed.
         [Theory, InlineData("xlite"), InlineData("oc29")]
         public void Speicher_AufnahmeSpeichern_InSlotGelistet(string prog)
         {
@@ -438,7 +438,7 @@ namespace Tests
             finally { p.Dispose(); }
         }
 
-        // Job 6: play back a .pcr: pause, step forward and back, stop.
+        // Play back a .pcr: pause, step forward and back, stop.
         [Theory, InlineData("xlite"), InlineData("oc29")]
         public void Abspielen_Pause_Einzelschritt_Stopp(string prog)
         {
@@ -469,7 +469,7 @@ namespace Tests
             finally { p.Dispose(); }
         }
 
-        // Job 7: export the chosen recording as an .avi (video dialog confirmed as a user would).
+        // Export the chosen recording as an .avi (video dialog confirmed as a user would).
         [Theory, InlineData("xlite"), InlineData("oc29")]
         public void Videoexport_Avi(string prog)
         {
@@ -491,7 +491,7 @@ namespace Tests
             finally { p.Dispose(); }
         }
 
-        // Job 8: cut after the current frame of a paused .pcr, then delete the recording.
+        // Cut after the current frame of a paused .pcr, then delete the recording.
         [Theory, InlineData("xlite"), InlineData("oc29")]
         public void Schneiden_UndLoeschen(string prog)
         {
@@ -526,7 +526,7 @@ namespace Tests
             finally { p.Dispose(); }
         }
 
-        // Job 9: a folder of IMG_n.bmp with timestamp.txt becomes one .pcr in the slot folder.
+        // A folder of IMG_n.bmp with timestamp.txt becomes one .pcr in the slot folder.
         [Theory, InlineData("xlite"), InlineData("oc29")]
         public void Migration_BmpOrdner_ZuPcr(string prog)
         {
@@ -560,7 +560,7 @@ namespace Tests
             finally { p.Dispose(); }
         }
 
-        // Job 10: machine config: empty name -> message 86; new with a name, select, change, delete.
+        // Machine config: empty name -> message 86; new with a name, select, change, delete.
         [Theory, InlineData("xlite"), InlineData("oc29")]
         public void Maschinenkonfiguration_Neu_Waehlen_Aendern_Loeschen(string prog)
         {

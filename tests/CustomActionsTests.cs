@@ -12,7 +12,7 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// Custom actions of 003 and 004, called as the installer host calls them. Mono reads TMPDIR and
+    /// Custom actions of GigEPerformanceCustomActions and ManagedCustomActions, called as the installer host calls them. Mono reads TMPDIR and
     /// MONO_REGISTRY_PATH once a process: test.sh gives the whole run its own; each case here gets its own
     /// working directory and leaves the registry as it found it.
     /// </summary>

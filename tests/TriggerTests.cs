@@ -15,7 +15,7 @@ using static Tests.CalteLorTests;
 namespace Tests
 {
     /// <summary>
-    /// Issue 6: the automatic mode of both CalteLor programs (007 alias xlite, 005 alias oc29): start/stop trigger, ready
+    /// The automatic mode of both CalteLor programs (X.Lite ProCap alias xlite, pelmevex OC29 alias oc29): start/stop trigger, ready
     /// output and signal recording over the camera input line, TwinCAT ADS, Siemens S7 and B&amp;R PVI, all on the stand-in
     /// devices of the device-state file. Recording lies behind the licence check, so each test sets Main up as after a
     /// successful CamMainConnect (stand-in camera open, CamBasicParaReadSet done) and drives the window from there.
@@ -175,7 +175,7 @@ namespace Tests
             }
         }
 
-        // Job 1: start trigger: automatic mode on -> 18, 14, Ready written to the PLC; start signal true -> after the
+        // Start trigger: automatic mode on -> 18, 14, Ready written to the PLC; start signal true -> after the
         // trigger delay (83) recording starts (16); the recording ends, Ready goes false, automatic mode goes off.
         [Theory, InlineData("xlite"), InlineData("oc29")]
         public void Starttrigger_Ready_Verzoegerung_Aufnahme(string prog)
@@ -200,7 +200,7 @@ namespace Tests
             }
         }
 
-        // Job 2: stop trigger: the ring buffer records at once; the stop signal -> 17, recording stops, is saved at once
+        // Stop trigger: the ring buffer records at once; the stop signal -> 17, recording stops, is saved at once
         // into the slot folder (10) and the automatic mode waits for the next trigger (14 again).
         [Theory, InlineData("xlite"), InlineData("oc29")]
         public void Stopptrigger_Ringpuffer_SofortSpeichern(string prog)
@@ -223,7 +223,7 @@ namespace Tests
             }
         }
 
-        // Job 3: signal recording: the three signals (B, D, I) are read while recording and written into each frame's text.
+        // Signal recording: the three signals (B, D, I) are read while recording and written into each frame's text.
         [Theory]
         [InlineData("xlite", "ADS", " | True | 12.5 | 42"), InlineData("oc29", "ADS", " | True | 12.5 | 42")]
         [InlineData("xlite", "S7", " | 1 | 12.5 | 42"), InlineData("oc29", "S7", " | 1 | 12.5 | 42")]
@@ -247,8 +247,8 @@ namespace Tests
             }
         }
 
-        // Job 4: each interface: start trigger over the camera input line (config fields disabled, named "Digital"),
-        // S7 and B&R (ADS: job 1): Ready written to the device, the start signal starts the recording.
+        // Each interface: start trigger over the camera input line (config fields disabled, named "Digital"),
+        // S7 and B&R (ADS: the start trigger test above): Ready written to the device, the start signal starts the recording.
         [Theory]
         [InlineData("xlite", "Digital"), InlineData("oc29", "Digital")]
         [InlineData("xlite", "S7"), InlineData("oc29", "S7")]
@@ -274,7 +274,7 @@ namespace Tests
             }
         }
 
-        // Job 5: errors: no trigger mode -> 84; PLC not reachable or a symbol unknown -> 19 (with the reason) or 30 and the
+        // Errors: no trigger mode -> 84; PLC not reachable or a symbol unknown -> 19 (with the reason) or 30 and the
         // automatic mode stays off; a read failing while running -> 31/32 and the automatic mode ends.
         [Theory]
         [InlineData("xlite", "ADS", 0, null, null, 84, "")]
@@ -323,7 +323,7 @@ namespace Tests
             }
         }
 
-        // Job 6: automatic mode off, closing the program -> MainProtDisconnect closes the connection to the PLC.
+        // Automatic mode off, closing the program -> MainProtDisconnect closes the connection to the PLC.
         [Theory]
         [InlineData("xlite", "ADS"), InlineData("oc29", "ADS")]
         [InlineData("xlite", "S7"), InlineData("oc29", "S7")]

@@ -1,8 +1,8 @@
 // Stand-in for the Windows Installer DTF API (Microsoft.Deployment.WindowsInstaller.dll).
 // The real assembly only wraps Windows' msi.dll, which can't run on this machine, so this file gives the
-// members that the custom actions of 003 and 004 call, with a session that a host (examples/CustomActionHost,
+// members that the custom actions of GigEPerformanceCustomActions and ManagedCustomActions call, with a session that a host (examples/CustomActionHost,
 // the tests) fills: properties, the deferred CustomActionData, a Binary table, and it keeps the log and modes.
-// ActionResult.Skip is not in DTF; 003 uses it, so it is here as 259 (ERROR_NO_MORE_ITEMS).
+// ActionResult.Skip is not in DTF; GigEPerformanceCustomActions uses it, so it is here as 259 (ERROR_NO_MORE_ITEMS).
 using System;
 using System.Collections.Generic;
 using System.IO;
