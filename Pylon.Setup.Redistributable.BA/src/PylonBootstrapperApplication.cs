@@ -1,6 +1,5 @@
 namespace Pylon.Setup.Redistributable.BA
 {
-    using BootstrapperApplication = Microsoft.Tools.WindowsInstallerXml.Bootstrapper.BootstrapperApplication;
     using ResumeType = Microsoft.Tools.WindowsInstallerXml.Bootstrapper.ResumeType;
     using Pylon.Setup.Model;
     using Pylon.Setup.Model.Engine;
@@ -64,7 +63,7 @@ namespace Pylon.Setup.Redistributable.BA
         {
             PylonBootstrapperApplication.uninstallService = new UninstallService();
 
-            this.setupEngine = new BurnSetupEngine((BootstrapperApplication)this);
+            this.setupEngine = new BurnSetupEngine(this);
             this.settingsService = new SettingsService(this.setupEngine);
             var uri = new UriBuilder(Assembly.GetExecutingAssembly().CodeBase);
             var productXmlPath = Uri.UnescapeDataString(uri.Path);
