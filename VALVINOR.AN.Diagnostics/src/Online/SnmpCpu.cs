@@ -16,7 +16,7 @@ namespace VALVINOR.AN.Diagnostics.Online
         private const string _ArBootPhase = "arBootPhase";
         private const string _ArBootState = "arState";
         #endregion
-        #region IpAdressOrlName
+        #region IpAddressOrName
         private const string _HostName = "hostName";
         private const string _IpAddress = "ipAddress";
         private const string _Inanodenumber = "inaNodeNumber";
